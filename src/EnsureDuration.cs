@@ -5,7 +5,7 @@
 using System;
 using System.Diagnostics;
 using System.Threading;
-using OWC.Core;
+using IXDEFEN.Core;
 
 namespace Diagnostics
 {

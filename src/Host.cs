@@ -11,7 +11,7 @@ using System.IO;
 using System.Linq;
 using System.Security.Cryptography.X509Certificates;
 
-using OWC.Core;
+using IXDEFEN.Core;
 
 using Diagnostics.Models;
 

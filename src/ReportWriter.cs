@@ -10,7 +10,7 @@ using System;
 using System.Collections.Generic;
 using System.Security.Policy;
 using HtmlAgilityPack;
-using OWC.Core;
+using IXDEFEN.Core;
 using Diagnostics.Models;
 
 

@@ -16,7 +16,7 @@ using Microsoft.Win32.SafeHandles;
 using System.IO;
 using System.IO.Compression;
 
-using OWC.Devices;
+using IXDEFEN.Devices;
 
 
 

@@ -18,7 +18,7 @@ using Diagnostics.Attributes;
 using Diagnostics.Models;
 
 using HtmlAgilityPack;
-using OWC.Helpers;
+using IXDEFEN.Helpers;
 
 namespace Diagnostics
 {
@@ -94,14 +94,14 @@ namespace Diagnostics
 		}
 
 		/// <summary>
-		/// Two values on a List table become a PropertyModel pair and one value becomes a
-		/// ListModel, each converted with ToString; values that match no branch are dropped without
-		/// notice.
+		/// Two values on a property table become a PropertyModel pair and one value on a List table
+		/// becomes a ListModel, each converted with ToString; values that match no branch are
+		/// dropped without notice.
 		/// </summary>
 		public TableBuilder<TRow> AddRow(params object[] values)
 		{
 			// Just a key/value pair
-			if (_tableType == TableType.List && values.Length == 2)
+			if (_tableType == TableType.EntityProperties && values.Length == 2)
 			{
 				_rows.Add((TRow)(object)new PropertyModel(values[0].ToString(), values[1].ToString()));
 			}
@@ -156,7 +156,7 @@ namespace Diagnostics
 			if (_tableType == TableType.EntityList && _rows.Any())
 			{
 				// Header names are the HeaderAttribute properties of the first row's runtime type,
-				// in reflection order, each written as the property name.
+				// in reflection order, each written as its Header label.
 				var headers = _rows.First().GetType().GetProperties().Where(p => p.CustomAttributes.Any(a => a.AttributeType == typeof(HeaderAttribute)));
 
 				// The header row appears only when the first IEntityTableModel row has bUseHeaders
@@ -173,7 +173,7 @@ namespace Diagnostics
 					{
 						var theadThNode = _parentNode.OwnerDocument.CreateElement("th");
 						theadTrNode.AppendChild(theadThNode);
-						theadThNode.InnerHtml = header.Name;
+						theadThNode.InnerHtml = AttributeHelpers.GetHeaderName(header);
 					}
 				}
 			}

@@ -54,7 +54,7 @@ namespace Diagnostics.Reporters
 
                     // RelatedProducts yields the product codes of installed products that share
                     // this upgrade code, so one code can produce several rows.
-                    var upgradeCodes = installer.RelatedProducts[upgradeCode];
+                    var upgradeCodes = installer.get_RelatedProducts(upgradeCode);
 
                     if (upgradeCodes.Count > 0)
                     {
@@ -67,10 +67,10 @@ namespace Diagnostics.Reporters
                                 // The inner try means that an exception while reading one product
                                 // skips only that product, and the others under the same upgrade
                                 // code are still listed.
-                                var productName2 = installer.ProductInfo[proId, "ProductName"];
+                                var productName2 = installer[proId, "ProductName"];
                                 productNames.Add(productName2);
 
-                                var model = new IXDEFENSoftwareModel(productName2, installer.ProductInfo[proId, "VersionString"], installer.ProductInfo[proId, "InstallDate"], proId);
+                                var model = new IXDEFENSoftwareModel(productName2, installer[proId, "VersionString"], installer[proId, "InstallDate"], proId);
                                 models.Add(model);
                             }
                             catch (Exception e)
