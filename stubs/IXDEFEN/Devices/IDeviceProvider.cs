@@ -1,0 +1,16 @@
+/*
+ * Stand-in for the maker's device library (IXDEFEN.Devices), which no package registry serves; a
+ * plain interface, not the maker's. A provider lists the devices it found once started; before that
+ * the list is empty and IsStarted is false.
+ */
+using System.Collections.Generic;
+
+namespace IXDEFEN.Devices
+{
+	public interface IDeviceProvider
+	{
+		bool IsStarted { get; }
+
+		IReadOnlyList<Device> Devices { get; }
+	}
+}
