@@ -11,7 +11,7 @@ using IXDEFEN.Devices.Serialization;
 
 namespace Diagnostics.Reporters
 {
-    [DisplayName("Harware")]
+    [DisplayName("Hardware")]
     internal class HardwareReporter : IReporter
     {
         public void Report(ReporterContext context)

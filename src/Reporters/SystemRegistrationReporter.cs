@@ -39,7 +39,7 @@ namespace Diagnostics.Reporters
                 {
                     // Each board WMI returns adds its own pair of rows, so several boards produce
                     // repeated rows.
-                    context.SummaryTable.AddRow("Manufactorer", mo["Manufacturer"])
+                    context.SummaryTable.AddRow("Manufacturer", mo["Manufacturer"])
                                         .AddRow("Model", mo["Product"]);
                 }
             }
