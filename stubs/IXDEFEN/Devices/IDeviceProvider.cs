@@ -1,7 +1,7 @@
 /*
  * Stand-in for the maker's device library (IXDEFEN.Devices), which no package registry serves; a
  * plain interface, not the maker's. A provider lists the devices it found once started; before that
- * the list is empty and IsStarted is false.
+ * the list is empty.
  */
 using System.Collections.Generic;
 
@@ -9,8 +9,6 @@ namespace IXDEFEN.Devices
 {
 	public interface IDeviceProvider
 	{
-		bool IsStarted { get; }
-
 		IReadOnlyList<Device> Devices { get; }
 	}
 }

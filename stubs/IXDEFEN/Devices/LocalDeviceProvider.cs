@@ -19,8 +19,6 @@ namespace IXDEFEN.Devices
 
 		IReadOnlyList<Device> _devices = new Device[0];
 
-		public bool IsStarted { get; private set; }
-
 		public IReadOnlyList<Device> Devices
 		{
 			get { return _devices; }
@@ -42,7 +40,6 @@ namespace IXDEFEN.Devices
 				}
 			}
 			_devices = devices.AsReadOnly();
-			IsStarted = true;
 		}
 
 		static Device ReadDevice(string folder, IList<Device> partitions)

@@ -2,7 +2,7 @@
  * Stand-in for the maker's device library (IXDEFEN.Devices.Storage), which no package registry
  * serves; a plain provider, not the maker's. Presents a device provider's devices as disks, in the
  * same order: a disk's DeviceNumber is its index, its FilePath the device path and its related
- * volumes its partitions. Start starts the inner provider first if it was not started.
+ * volumes its partitions. Start starts the inner provider first.
  */
 using System.Collections.Generic;
 using System.Linq;
@@ -27,10 +27,7 @@ namespace IXDEFEN.Devices.Storage
 
 		public void Start()
 		{
-			if (!_deviceProvider.IsStarted)
-			{
-				(_deviceProvider as IStartable)?.Start();
-			}
+			(_deviceProvider as IStartable)?.Start();
 			_disks = _deviceProvider.Devices.Select((device, index) => (IDisk)new Disk(index, device)).ToList().AsReadOnly();
 		}
 
