@@ -4,7 +4,6 @@
  * children in the order they were added. Dictionary children have keys, array children a null key.
  * Keys are not checked for repeats: a key added twice appears twice.
  */
-using System;
 using System.Collections.Generic;
 
 namespace PListLibrary.Documents
@@ -36,28 +35,15 @@ namespace PListLibrary.Documents
 		/// </summary>
 		public void AddChild(string key, PListEntry child)
 		{
-			if (Type != PListValueType.Dictionary)
-			{
-				throw new InvalidOperationException("Only a dictionary entry takes keyed children.");
-			}
-			Add(key ?? throw new ArgumentNullException(nameof(key)), child);
+			_children.Add(new KeyValuePair<string, PListEntry>(key, child));
 		}
 
 		/// <summary>
-		/// Adds a child to an array entry.
+		/// Adds a child to an array entry; its key is null.
 		/// </summary>
 		public void AddChild(PListEntry child)
 		{
-			if (Type != PListValueType.Array)
-			{
-				throw new InvalidOperationException("Only an array entry takes unkeyed children.");
-			}
-			Add(null, child);
-		}
-
-		void Add(string key, PListEntry child)
-		{
-			_children.Add(new KeyValuePair<string, PListEntry>(key, child ?? throw new ArgumentNullException(nameof(child))));
+			AddChild(null, child);
 		}
 	}
 }
