@@ -25,6 +25,7 @@ public static class SmartReader
     // P/Invoke constant
     private const uint IOCTL_SCSI_MINIPORT = 0x0004D008;
     private const uint IOCTL_SCSI_PASS_THROUGH_DIRECT = 0x0004D014;
+    private const uint SMART_RCV_DRIVE_DATA = 0x0007C088;
 
     /// <summary>
     /// These four values are written into the IDERegs block in GetSmartInfo, so changing any of
@@ -81,14 +82,14 @@ public static class SmartReader
     }
 
     /// <summary>
-    /// Pack = 1 removes padding, so the struct maps byte for byte onto the buffer: ID, flags,
-    /// current value, worst value, six raw bytes and a trailing byte.
+    /// Pack = 1 removes padding, so the struct maps byte for byte onto the 12-byte slot: ID, two
+    /// flag bytes, current value, worst value, six raw bytes and a trailing byte.
     /// </summary>
     [StructLayout(LayoutKind.Sequential, Pack = 1)]
     private struct SMART_ATTRIBUTE
     {
         public byte Id;
-        public byte StatusFlags;
+        public ushort StatusFlags;
         public byte Value;
         public byte Worst;
 
@@ -183,7 +184,7 @@ public static class SmartReader
 
                 if (!DeviceIoControl(
                     lSafeFileHandle,
-                    IOCTL_SCSI_MINIPORT,
+                    SMART_RCV_DRIVE_DATA,
                     ptr,
                     tCnInParamsSize,
                     output,
@@ -232,8 +233,8 @@ public static class SmartReader
                     info.SmartRecAttributes[attr.Id] = rawval;
 
                     // Example: a raw value of 1000 under ID 9 gives SecondsOfUse 3,600,000, and a
-                    // raw value of 40 under ID 194 gives TemperatureKelvin 313; both use the full
-                    // eight-byte value.
+                    // raw value of 40 under ID 194 gives TemperatureKelvin 313; hours use the full
+                    // eight-byte value, temperature only its lowest byte.
                     if (attr.Id == 9) // Power_On_Hours
                     {
                         // raw is total hours
@@ -241,8 +242,9 @@ public static class SmartReader
                     }
                     else if (attr.Id == 194) // Temperature
                     {
-                        // raw is current temperature reading
-                        info.TemperatureKelvin = rawval + 273;
+                        // the lowest raw byte is the current temperature; drives may keep their
+                        // minimum and maximum in the bytes above it
+                        info.TemperatureKelvin = attr.Raw[0] + 273UL;
                     }
                 }
             }
