@@ -55,7 +55,7 @@ namespace Diagnostics.Reporters.Helpers
       {
         SafeFileHandle physicalDrive = TSRRecordHelpers.NativeMethods.CreateFile(disk1.DeviceInterface.FilePath, FileAccess.Read, FileShare.ReadWrite, IntPtr.Zero, FileMode.Open, 0, IntPtr.Zero);
         if (physicalDrive.IsInvalid)
-          return;
+          continue;
         // This path reuses the provider's device number, so the disk{N} name written below and
         // \\.\PHYSICALDRIVE{N} name the same drive. The sector-size and SMART helpers receive this
         // path rather than the open handle.
@@ -65,8 +65,11 @@ namespace Diagnostics.Reporters.Helpers
         // query writes "0" for both trim keys.
         TSRRecordHelpers.NativeMethods.STORAGE_DEVICE_DESCRIPTOR storageDeviceDescriptor = TSRRecordHelper.QueryStorageProperty<TSRRecordHelpers.NativeMethods.STORAGE_DEVICE_DESCRIPTOR>(physicalDrive, TSRRecordHelpers.NativeMethods.STORAGE_PROPERTY_ID.StorageDeviceProperty);
         TSRRecordHelpers.NativeMethods.STORAGE_ADAPTER_DESCRIPTOR storageAdapterDescriptor = TSRRecordHelper.QueryStorageProperty<TSRRecordHelpers.NativeMethods.STORAGE_ADAPTER_DESCRIPTOR>(physicalDrive, TSRRecordHelpers.NativeMethods.STORAGE_PROPERTY_ID.StorageAdapterProperty);
-        bool incursSeekPenalty = TSRRecordHelper.QueryStorageProperty<TSRRecordHelpers.NativeMethods.DEVICE_SEEK_PENALTY_DESCRIPTOR>(physicalDrive, TSRRecordHelpers.NativeMethods.STORAGE_PROPERTY_ID.StorageDeviceSeekPenaltyProperty).IncursSeekPenalty;
+        TSRRecordHelpers.NativeMethods.DEVICE_SEEK_PENALTY_DESCRIPTOR seekPenalty = TSRRecordHelper.QueryStorageProperty<TSRRecordHelpers.NativeMethods.DEVICE_SEEK_PENALTY_DESCRIPTOR>(physicalDrive, TSRRecordHelpers.NativeMethods.STORAGE_PROPERTY_ID.StorageDeviceSeekPenaltyProperty);
         bool trimEnabled = TSRRecordHelper.QueryStorageProperty<TSRRecordHelpers.NativeMethods.DEVICE_TRIM_DESCRIPTOR>(physicalDrive, TSRRecordHelpers.NativeMethods.STORAGE_PROPERTY_ID.StorageDeviceTrimProperty).TrimEnabled;
+        // The handle is released here, once the descriptor queries are done; nothing after this
+        // line uses it, so a WMI query or helper that throws below cannot leave it open.
+        physicalDrive.Dispose();
         PListEntry record = new PListEntry(PListValueType.Dictionary);
         record.AddChild("Disk_Record_bsdName", new PListEntry(PListValueType.String, $"disk{(object) disk1.DeviceNumber}"));
         record.AddChild("Disk_Record_totalBytes", new PListEntry(PListValueType.Integer, disk1.Size.ToString()));
@@ -99,7 +102,7 @@ namespace Diagnostics.Reporters.Helpers
           // Walks from the drive to its partitions (Win32_DiskDriveToDiskPartition), then from
           // each partition to its logical disks (Win32_LogicalDiskToPartition); a partition with
           // no associated logical disk adds nothing.
-          ManagementObjectSearcher objectSearcher2 = new ManagementObjectSearcher($"ASSOCIATORS OF {{Win32_DiskDrive.DeviceID='{managementBaseObject1["DeviceID"]}'}} WHERE AssocClass = Win32_DiskDriveToDiskPartition");
+          ManagementObjectSearcher objectSearcher2 = new ManagementObjectSearcher($"ASSOCIATORS OF {{Win32_DiskDrive.DeviceID='{managementBaseObject1["DeviceID"].ToString().Replace("\\", "\\\\")}'}} WHERE AssocClass = Win32_DiskDriveToDiskPartition");
           foreach (ManagementBaseObject managementObject in objectSearcher2.Get())
           {
             ManagementObjectSearcher objectSearcher3 = new ManagementObjectSearcher("ASSOCIATORS OF {Win32_DiskPartition.DeviceID='" + managementObject["DeviceID"].ToString() + "'} WHERE AssocClass = Win32_LogicalDiskToPartition");
@@ -121,7 +124,8 @@ namespace Diagnostics.Reporters.Helpers
         record.AddChild("Disk_Record_maxTransferSize", new PListEntry(PListValueType.Integer, storageAdapterDescriptor.MaximumTransferLength.ToString()));
         record.AddChild("Disk_Record_trimEnabled", new PListEntry(PListValueType.Integer, !trimEnabled ? "0" : "1"));
         record.AddChild("Disk_Record_supportsTrim", new PListEntry(PListValueType.Integer, !trimEnabled ? "0" : "1"));
-        record.AddChild("Disk_Record_ssdMedia", new PListEntry(PListValueType.Integer, incursSeekPenalty ? "1" : "0"));
+        // A drive without a seek penalty is solid-state; a failed query (Version 0) gives "0".
+        record.AddChild("Disk_Record_ssdMedia", new PListEntry(PListValueType.Integer, seekPenalty.Version != 0U && !seekPenalty.IncursSeekPenalty ? "1" : "0"));
         (int, int) tuple = TSRRecordHelpers.NativeMethods.GetSectorSizes(formatted);
         record.AddChild("Disk_Record_diskBlockSize", new PListEntry(PListValueType.Integer, tuple.Item2.ToString()));
         record.AddChild("Disk_Record_sectorSize", new PListEntry(PListValueType.Integer, tuple.Item1.ToString()));
@@ -152,9 +156,6 @@ namespace Diagnostics.Reporters.Helpers
         entry1.AddChild("SMART_Status_Record_unreliableSectors", new PListEntry(PListValueType.Integer, "0"));
         record.AddChild("Disk_Record_smartRec", entry1);
         TSRRecordHelper.UnimplementedDiskRecProperties(record);
-        // The handle is released here, once the descriptor queries are done; nothing after this
-        // line uses it.
-        physicalDrive.Dispose();
         diskRecArray.AddChild(record);
       }
     }
