@@ -70,17 +70,25 @@ namespace System.Management
 	/// </summary>
 	public class ManagementObjectSearcher : IDisposable
 	{
+		readonly string _scope;
 		readonly string _query;
 
 		public ManagementObjectSearcher(string query)
+			: this(@"root\cimv2", query)
 		{
+		}
+
+		/// <summary>Queries the namespace scope, such as root\CIMV2\Security\MicrosoftVolumeEncryption.</summary>
+		public ManagementObjectSearcher(string scope, string query)
+		{
+			_scope = scope;
 			_query = query;
 		}
 
 		/// <summary>Throws NotSupportedException for a query form the stand-in does not know.</summary>
 		public ManagementObjectCollection Get()
 		{
-			return new ManagementObjectCollection(Repository.Run(_query));
+			return new ManagementObjectCollection(Repository.Run(_scope, _query));
 		}
 
 		public void Dispose()

@@ -11,6 +11,8 @@
  * An object path is Class.KeyProperty='value', and the value is written literally, without any
  * escaping: everything between the first =' and the last ' is the value, so the Antecedent above
  * holds \\.\PHYSICALDRIVE0 as is.
+ * An instance lies in the namespace root\cimv2 unless a __NAMESPACE attribute names another, as
+ * WMI's own system property does; a query sees only the instances of its searcher's namespace.
  * Queries understood (class and property names compare without regard to case, values exactly):
  *   SELECT * | Prop1, Prop2 FROM Class [WHERE Prop = 'text' | WHERE Prop = number | WHERE Prop IS NOT NULL]
  *   ASSOCIATORS OF {Class.KeyProp='value'} WHERE AssocClass = AssocClass
@@ -43,24 +45,24 @@ namespace System.Management
 			@"^\s*(?<class>\w+)\.(?<key>\w+)\s*=\s*'(?<value>.*)'\s*$",
 			RegexOptions.Singleline);
 
-		internal static List<ManagementBaseObject> Run(string query)
+		internal static List<ManagementBaseObject> Run(string scope, string query)
 		{
 			Match match = Select.Match(query ?? "");
 			if (match.Success)
-				return RunSelect(match);
+				return RunSelect(scope, match);
 			match = Associators.Match(query ?? "");
 			if (match.Success)
-				return RunAssociators(match);
+				return RunAssociators(scope, match);
 			throw new NotSupportedException("The WMI stand-in does not understand this query: " + query);
 		}
 
-		static List<ManagementBaseObject> RunSelect(Match match)
+		static List<ManagementBaseObject> RunSelect(string scope, Match match)
 		{
 			string columns = match.Groups["columns"].Value;
 			string[] selected = columns == "*" ? null : columns.Split(',').Select(c => c.Trim()).ToArray();
 			string property = match.Groups["property"].Value;
 			List<ManagementBaseObject> result = new List<ManagementBaseObject>();
-			foreach (XElement instance in OfClass(Load(), match.Groups["class"].Value))
+			foreach (XElement instance in OfClass(Load(scope), match.Groups["class"].Value))
 			{
 				string value = Value(instance, property);
 				if (property.Length == 0
@@ -76,12 +78,12 @@ namespace System.Management
 		/// For each instance of the association class one of whose object paths names the given
 		/// object, returns the instances named by its other object paths.
 		/// </summary>
-		static List<ManagementBaseObject> RunAssociators(Match match)
+		static List<ManagementBaseObject> RunAssociators(string scope, Match match)
 		{
 			string className = match.Groups["class"].Value;
 			string key = match.Groups["key"].Value;
 			string value = Unescape(match.Groups["value"].Value);
-			List<XElement> all = Load();
+			List<XElement> all = Load(scope);
 			List<ManagementBaseObject> result = new List<ManagementBaseObject>();
 			foreach (XElement association in OfClass(all, match.Groups["assocClass"].Value))
 			{
@@ -100,12 +102,12 @@ namespace System.Management
 			return result;
 		}
 
-		static List<XElement> Load()
+		static List<XElement> Load(string scope)
 		{
 			string path = Environment.GetEnvironmentVariable("WMI_REPOSITORY");
 			if (string.IsNullOrEmpty(path) || !File.Exists(path))
 				return new List<XElement>();
-			return XDocument.Load(path).Root.Elements().ToList();
+			return XDocument.Load(path).Root.Elements().Where(e => SameName(Value(e, "__NAMESPACE") ?? @"root\cimv2", scope)).ToList();
 		}
 
 		static IEnumerable<XElement> OfClass(List<XElement> all, string className)

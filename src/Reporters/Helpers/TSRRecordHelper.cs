@@ -321,7 +321,7 @@ namespace Diagnostics.Reporters.Helpers
         record.AddChild("Volume_Record_format", new PListEntry(PListValueType.Integer, num ? ((int) result).ToString() : 8.ToString()));
         // FreeSpace and Capacity are copied as WMI's decimal text, or "0" if missing.
         record.AddChild("Volume_Record_freeBytes", new PListEntry(PListValueType.Integer, TSRRecordHelper.GetWMIValue(volume["FreeSpace"])));
-        record.AddChild("Volume_Record_journaled", new PListEntry(PListValueType.Integer, (volumeFlags & 2097152U) != 0U ? "1" : "0"));
+        record.AddChild("Volume_Record_journaled", new PListEntry(PListValueType.Integer, (volumeFlags & 33554432U) != 0U ? "1" : "0"));
         record.AddChild("Volume_Record_mountPoint", new PListEntry(PListValueType.String, TSRRecordHelper.GetWMIValue(volume["Name"])));
         record.AddChild("Volume_Record_totalBytes", new PListEntry(PListValueType.Integer, TSRRecordHelper.GetWMIValue(volume["Capacity"])));
         // GetTotalDisks already returns the count as a string.
@@ -343,14 +343,11 @@ namespace Diagnostics.Reporters.Helpers
     {
       volumeRec.AddChild("Volume_Record_ioErrors", new PListEntry(PListValueType.Integer, "0"));
       volumeRec.AddChild("Volume_Record_isAppleRAID", new PListEntry(PListValueType.Integer, "0"));
-      volumeRec.AddChild("Volume_Record_isAppleRAID", new PListEntry(PListValueType.Integer, "0"));
       volumeRec.AddChild("Volume_Record_isCoreStorage", new PListEntry(PListValueType.Integer, "0"));
       volumeRec.AddChild("Volume_Record_isCoreStorageEncrypted", new PListEntry(PListValueType.Integer, "0"));
       volumeRec.AddChild("Volume_Record_isCoreStorageFusion", new PListEntry(PListValueType.Integer, "0"));
       volumeRec.AddChild("Volume_Record_isSoftRAID", new PListEntry(PListValueType.Integer, "0"));
-      volumeRec.AddChild("Volume_Record_journaled", new PListEntry(PListValueType.Integer, "0"));
       volumeRec.AddChild("Volume_Record_missingDisks", new PListEntry(PListValueType.Integer, "0"));
-      volumeRec.AddChild("Volume_Record_mountPoint", new PListEntry(PListValueType.String, "0"));
       volumeRec.AddChild("Volume_Record_numberMountableVolumes", new PListEntry(PListValueType.Integer, "0"));
       volumeRec.AddChild("Volume_Record_numberStripeUnits", new PListEntry(PListValueType.Integer, "0"));
       PListEntry entry = new PListEntry(PListValueType.Dictionary);
@@ -471,7 +468,7 @@ namespace Diagnostics.Reporters.Helpers
     {
       try
       {
-        ManagementObjectSearcher objectSearcher = new ManagementObjectSearcher("SELECT * FROM Win32_EncryptableVolume");
+        ManagementObjectSearcher objectSearcher = new ManagementObjectSearcher("root\\CIMV2\\Security\\MicrosoftVolumeEncryption", "SELECT * FROM Win32_EncryptableVolume");
         foreach (ManagementObject managementObject in objectSearcher.Get())
         {
           string str = managementObject["DeviceID"].ToString();
@@ -510,10 +507,9 @@ namespace Diagnostics.Reporters.Helpers
             ++num;
           }
         }
-        // flag records that the first walk finished without throwing. Only an exception triggers
-        // the drive-letter walk, so a first walk that completes with no rows leaves the count at
-        // 0.
-        flag = true;
+        // flag records that the first walk found a drive. When it threw or returned no rows, the
+        // drive-letter walk below counts instead.
+        flag = num > 0;
       }
       catch
       {
