@@ -26,12 +26,15 @@ namespace Diagnostics.Reporters
             var builder = context.CreatePropertyTableBuilder();
             foreach (var line in File.ReadAllLines(sourcePath))
             {
-                // Lines that begin with '#' or hold only whitespace are skipped; a line with
-                // spaces before its '#' does not start with '#' and still becomes a row.
+                // Lines that begin with '#' or hold only whitespace are skipped, and so is a line
+                // with nothing but spaces or tabs before its '#'.
                 if (line.StartsWith("#") || string.IsNullOrWhiteSpace(line))
                     continue;
                 
-                var parts = line.Split(' ');
+                // Text from '#' on is a comment; spaces and tabs both separate the fields.
+                var parts = line.Split('#')[0].Split(new[] { ' ', '\t' }, StringSplitOptions.RemoveEmptyEntries);
+                if (parts.Length == 0)
+                    continue;
                 builder.AddRow(new object[]
                 {
                     parts.First(),

@@ -149,7 +149,7 @@ namespace Diagnostics.Tests
         /// </summary>
         void WriteFiles()
         {
-            Write("drivers/etc/hosts", "# hosts\n127.0.0.1 localhost\n\n::1 ip6-localhost\n");
+            Write("drivers/etc/hosts", "# hosts\n127.0.0.1 localhost \n\n::1\tip6-localhost\t# loopback\n  # indented comment\n");
             Write("INF/setupapi.dev.log", "device install\n");
             Write("INF/setupapi.app.log", "app install\n");
             Write("INF/other.log", "not copied\n");
