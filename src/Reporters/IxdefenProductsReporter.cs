@@ -38,15 +38,16 @@ namespace Diagnostics.Reporters
 
 
         /// <summary>
-        /// Only a boxed int is mapped; any other type, and any number without a case, returns "".
+        /// Only a boxed short, the sint16 that WMI gives, or int is mapped; any other type, and any
+        /// number without a case, returns "".
         /// The codes -5, -4, -3 and 0 break out of the switch, so they also return "": for example
         /// 5 gives "Installed", while 0 and 3 both give "".
         /// </summary>
         private static string ConvertInstallState(object stateId)
         {
-            if (stateId is int)
+            if (stateId is short || stateId is int)
             {
-                switch ((int) stateId)
+                switch (Convert.ToInt32(stateId))
                 {
                     case -6:
                         return "Bad Configuration";
