@@ -1,7 +1,7 @@
 /*
  * Reads each version subkey under the .NET Framework setup key in the local machine registry. It
- * collects the Version value of the subkey itself, the Version value of its Client child and the
- * Full value of its Full child. It then sorts all collected strings as numeric versions and builds
+ * collects the Version value of the subkey itself and the Version values of its Client and Full
+ * children. It then sorts all collected strings as numeric versions and builds
  * a one-column table with one row per string. The same release can therefore appear on more than
  * one row when several of those values are set.
  */
@@ -55,7 +55,7 @@ namespace Diagnostics.Reporters
                         {
                             if (fullKey != null)
                             {
-                                version = (string)fullKey.GetValue("Full");
+                                version = (string)fullKey.GetValue("Version");
                                 if (version?.Length > 0)
                                 {
                                     items.Add(version);

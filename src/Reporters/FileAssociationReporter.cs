@@ -25,7 +25,7 @@ namespace Diagnostics.Reporters
                 };
                 p.Start();
                 // To avoid deadlocks, always read the output stream first and then wait.
-                var extensions = p.StandardOutput.ReadToEnd().Split(new[] { "\r\n", "\n" }, StringSplitOptions.None);
+                var extensions = p.StandardOutput.ReadToEnd().Split(new[] { "\r\n", "\n" }, StringSplitOptions.RemoveEmptyEntries);
                 p.WaitForExit();
                 
                 var builder = context.CreatePropertyTableBuilder();

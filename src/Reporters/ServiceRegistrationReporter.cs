@@ -39,9 +39,9 @@ namespace Diagnostics.Reporters
         public void Report(ReporterContext context)
         {
             var keys = new List<string>();
-            var lmKey = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Default);
+            using var lmKey = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Default);
             var registrationSubKeyName = @"System\CurrentControlSet\Services";
-            var subKey = lmKey.OpenSubKey(registrationSubKeyName);
+            using var subKey = lmKey.OpenSubKey(registrationSubKeyName);
             foreach (var serviceSubKeyName in subKey.GetSubKeyNames().OrderBy(name => name))
             {
                 if (_keysToOutput.Contains(serviceSubKeyName))

@@ -34,8 +34,9 @@ namespace Diagnostics.Reporters
             }
 
             using (var mos = new System.Management.ManagementObjectSearcher("SELECT * FROM Win32_BaseBoard"))
+            using (var boards = mos.Get())
             {
-                foreach (System.Management.ManagementObject mo in mos.Get())
+                foreach (System.Management.ManagementObject mo in boards)
                 {
                     // Each board WMI returns adds its own pair of rows, so several boards produce
                     // repeated rows.

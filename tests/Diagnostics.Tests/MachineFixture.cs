@@ -100,7 +100,7 @@ namespace Diagnostics.Tests
             var lm = Registry.LocalMachine;
             SetValues(lm, @"SOFTWARE\Microsoft\Windows NT\CurrentVersion", "ProductName", "Windows 11 Pro", "DisplayVersion", "23H2", "CurrentBuild", "22631", "UBR", 2861, "EditionID", "Professional");
             SetValues(lm, @"SOFTWARE\Microsoft\NET Framework Setup\NDP\v4\Client", "Version", "4.8.09032");
-            SetValues(lm, @"SOFTWARE\Microsoft\NET Framework Setup\NDP\v4\Full", "Full", "10.0.1");
+            SetValues(lm, @"SOFTWARE\Microsoft\NET Framework Setup\NDP\v4\Full", "Version", "10.0.1");
             SetValues(lm, @"SOFTWARE\Microsoft\NET Framework Setup\NDP\v3.5", "Version", "3.5.30729.4926");
             SetValues(lm, @"SYSTEM\CurrentControlSet\Control\Class\{4d36e967-e325-11ce-bfc1-08002be10318}", "Class", "DiskDrive", "UpperFilters", new[] { "PartMgr", "EhStorClass" });
             SetValues(lm, @"SYSTEM\CurrentControlSet\Control\Class\{71a27cdd-812a-11d0-bec7-08002be2f30b}", "Class", "Volume", "LowerFilters", new[] { "volsnap" });

@@ -87,7 +87,7 @@ namespace Diagnostics.Tests
         public void FileAssociations()
         {
             var pairs = Pairs(_machine.Tables("File Associations").Single());
-            Assert.Equal(new[] { ".log=logfile", ".txt=txtfile" }, pairs.Where(p => p != "="));
+            Assert.Equal(new[] { ".log=logfile", ".txt=txtfile" }, pairs);
         }
 
         [Fact]
