@@ -94,21 +94,23 @@ namespace Diagnostics
 		}
 
 		/// <summary>
-		/// Two values on a property table become a PropertyModel pair and one value on a List table
-		/// becomes a ListModel, each converted with ToString; values that match no branch are
-		/// dropped without notice.
+		/// Two values on a property table become a PropertyModel pair, converted with ToString (a
+		/// null value stays null); values on an entity list, as many as its first row's Header
+		/// values, become a new row of that row's type; one value on a List table becomes a
+		/// ListModel. Values that match no branch are dropped without notice.
 		/// </summary>
 		public TableBuilder<TRow> AddRow(params object[] values)
 		{
 			// Just a key/value pair
 			if (_tableType == TableType.EntityProperties && values.Length == 2)
 			{
-				_rows.Add((TRow)(object)new PropertyModel(values[0].ToString(), values[1].ToString()));
+				_rows.Add((TRow)(object)new PropertyModel(values[0].ToString(), values[1]?.ToString()));
 			}
-			// To add a row must be a list and have same number of values
-			else if (_tableType == TableType.EntityList && values.Length == _rows.GetType().GetProperties().Length)
+			// To add a row the values must be as many as the first row's Header values, which its type's
+			// constructor takes in the same order
+			else if (_tableType == TableType.EntityList && values.Length == _rows.OfType<IEntityTableModel>().FirstOrDefault()?.GetPropertyValues().Count)
 			{
-				_rows.Add((TRow)(object)values.ToList());
+				_rows.Add((TRow)Activator.CreateInstance(_rows.OfType<IEntityTableModel>().First().GetType(), values));
 			}
 			// Just add a value to the list with 1 parameter
 			else if (_tableType == TableType.List && values.Length == 1)
@@ -235,7 +237,7 @@ namespace Diagnostics
 						}
 						catch (Exception)
 						{
-							return propertyInfo.GetValue(row).ToString();
+							return propertyInfo.GetValue(row)?.ToString() ?? "";
 						}
 
 					case DataType.Date:
@@ -248,7 +250,7 @@ namespace Diagnostics
 						}
 						catch (Exception)
 						{
-							return propertyInfo.GetValue(row).ToString();
+							return propertyInfo.GetValue(row)?.ToString() ?? "";
 						}
 					default:
 						{
@@ -256,17 +258,18 @@ namespace Diagnostics
 							{
 								// Text that does not parse as a 64-bit integer is shown as the
 								// formatted size of 0.
-								return ByteSize.ToString(Int64.TryParse(propertyInfo.GetValue(row).ToString(), out long w) ? w : 0);
+								return ByteSize.ToString(Int64.TryParse(propertyInfo.GetValue(row)?.ToString(), out long w) ? w : 0);
 							}
 							else
 							{
-								return propertyInfo.GetValue(row).ToString();
+								return propertyInfo.GetValue(row)?.ToString() ?? "";
 							}
 						}
 				}
 			}
 
-			return propertyInfo.GetValue(row).ToString();
+			// A null value gives an empty cell.
+			return propertyInfo.GetValue(row)?.ToString() ?? "";
 		}
 
 		/// <summary>

@@ -55,7 +55,7 @@ namespace Diagnostics.Tests
                 {
                     new IXDEFENSoftwareModel("Tool", "1.0", "20240102", "{1}"),
                     new IXDEFENSoftwareModel("Other", "2.0", "2024", "{2}")
-                }).Build();
+                }).AddRow("Added", "3.0", "20240103", "{3}").AddRow("Too few").Build();
             }
             finally
             {
@@ -67,7 +67,7 @@ namespace Diagnostics.Tests
             Assert.Equal(new[] { "File Name", "Size", "Created", "Modified", "Version", "Path" }, tables[0].Descendants("th").Select(th => th.InnerText));
             Assert.Equal(new[] { "a.sys", "1.5 KB", "01/02/24 01:04 PM", "yesterday", "1.0", @"C:\a.sys" }, Rows(tables[0])[0]);
             Assert.Equal(new[] { "b.sys", "0 bytes", "", "12/31/23 11:59 PM", "", "b" }, Rows(tables[0])[1]);
-            Assert.Equal(new[] { "01/02/24", "2024" }, Rows(tables[1]).Select(cells => cells[2]));
+            Assert.Equal(new[] { "01/02/24", "2024", "01/03/24" }, Rows(tables[1]).Select(cells => cells[2]));
 
             var styles = tables[0].Element("tbody").Element("tr").Elements("td").Select(td => td.GetAttributeValue("style", null));
             Assert.Equal(new[] { "", "", "", "", "", "white-space: normal; word-wrap: break-word;" }, styles);
