@@ -108,9 +108,9 @@ namespace Diagnostics
 			}
 			// To add a row the values must be as many as the first row's Header values, which its type's
 			// constructor takes in the same order
-			else if (_tableType == TableType.EntityList && values.Length == _rows.OfType<IEntityTableModel>().FirstOrDefault()?.GetPropertyValues().Count)
+			else if (_tableType == TableType.EntityList && _rows.OfType<IEntityTableModel>().FirstOrDefault() is IEntityTableModel first && values.Length == first.GetPropertyValues().Count)
 			{
-				_rows.Add((TRow)Activator.CreateInstance(_rows.OfType<IEntityTableModel>().First().GetType(), values));
+				_rows.Add((TRow)Activator.CreateInstance(first.GetType(), values));
 			}
 			// Just add a value to the list with 1 parameter
 			else if (_tableType == TableType.List && values.Length == 1)
@@ -221,6 +221,8 @@ namespace Diagnostics
 
 		private static string GetFormattedValue(TRow row, PropertyInfo propertyInfo)
 		{
+			// A null value gives an empty cell.
+			string text = propertyInfo.GetValue(row)?.ToString() ?? "";
 			var dataTypeAttribute = propertyInfo.GetCustomAttribute<DataTypeAttribute>();
 			if (dataTypeAttribute != null)
 			{
@@ -232,12 +234,12 @@ namespace Diagnostics
 							// The value's text must match M/d/yyyy h:mm:ss tt exactly under the
 							// invariant culture and is then shown as MM/dd/yy hh:mm tt; text that
 							// does not match is returned unchanged by the catch.
-							DateTime parsedDatetime = DateTime.ParseExact(propertyInfo.GetValue(row).ToString(), "M/d/yyyy h:mm:ss tt", CultureInfo.InvariantCulture);
+							DateTime parsedDatetime = DateTime.ParseExact(text, "M/d/yyyy h:mm:ss tt", CultureInfo.InvariantCulture);
 							return parsedDatetime.ToString("MM/dd/yy hh:mm tt");
 						}
 						catch (Exception)
 						{
-							return propertyInfo.GetValue(row)?.ToString() ?? "";
+							return text;
 						}
 
 					case DataType.Date:
@@ -245,12 +247,12 @@ namespace Diagnostics
 						{
 							// Dates are read as yyyyMMdd text and shown as MM/dd/yy, and any other
 							// text is returned as it is.
-							DateTime parsedDate = DateTime.ParseExact(propertyInfo.GetValue(row).ToString(), "yyyyMMdd", CultureInfo.InvariantCulture);
+							DateTime parsedDate = DateTime.ParseExact(text, "yyyyMMdd", CultureInfo.InvariantCulture);
 							return parsedDate.ToString("MM/dd/yy");
 						}
 						catch (Exception)
 						{
-							return propertyInfo.GetValue(row)?.ToString() ?? "";
+							return text;
 						}
 					default:
 						{
@@ -258,18 +260,17 @@ namespace Diagnostics
 							{
 								// Text that does not parse as a 64-bit integer is shown as the
 								// formatted size of 0.
-								return ByteSize.ToString(Int64.TryParse(propertyInfo.GetValue(row)?.ToString(), out long w) ? w : 0);
+								return ByteSize.ToString(Int64.TryParse(text, out long w) ? w : 0);
 							}
 							else
 							{
-								return propertyInfo.GetValue(row)?.ToString() ?? "";
+								return text;
 							}
 						}
 				}
 			}
 
-			// A null value gives an empty cell.
-			return propertyInfo.GetValue(row)?.ToString() ?? "";
+			return text;
 		}
 
 		/// <summary>
