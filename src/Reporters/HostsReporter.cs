@@ -26,12 +26,8 @@ namespace Diagnostics.Reporters
             var builder = context.CreatePropertyTableBuilder();
             foreach (var line in File.ReadAllLines(sourcePath))
             {
-                // Lines that begin with '#' or hold only whitespace are skipped, and so is a line
-                // with nothing but spaces or tabs before its '#'.
-                if (line.StartsWith("#") || string.IsNullOrWhiteSpace(line))
-                    continue;
-                
-                // Text from '#' on is a comment; spaces and tabs both separate the fields.
+                // Text from '#' on is a comment, and spaces and tabs both separate the fields; a line
+                // that holds nothing else, blank or all comment, is skipped.
                 var parts = line.Split('#')[0].Split(new[] { ' ', '\t' }, StringSplitOptions.RemoveEmptyEntries);
                 if (parts.Length == 0)
                     continue;
