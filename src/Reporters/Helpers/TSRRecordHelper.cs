@@ -9,7 +9,6 @@
  * starts its own provider or WMI query, so they can be called in any order.
  */
 using System;
-using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Management;
@@ -49,17 +48,17 @@ namespace Diagnostics.Reporters.Helpers
     {
       // The provider is started before its Disks collection is read; the other provider-based Add
       // methods repeat the same start-then-enumerate steps.
-      StorageProvider storageProvider = new StorageProvider((IDeviceProvider) new LocalDeviceProvider());
+      StorageProvider storageProvider = new StorageProvider(new LocalDeviceProvider());
       ((IStartable) storageProvider).Start();
-      foreach (IDisk disk1 in (IEnumerable<IDisk>) ((IStorageProvider) storageProvider).Disks)
+      foreach (IDisk disk in ((IStorageProvider) storageProvider).Disks)
       {
-        SafeFileHandle physicalDrive = TSRRecordHelpers.NativeMethods.CreateFile(disk1.DeviceInterface.FilePath, FileAccess.Read, FileShare.ReadWrite, IntPtr.Zero, FileMode.Open, 0, IntPtr.Zero);
+        SafeFileHandle physicalDrive = TSRRecordHelpers.NativeMethods.CreateFile(disk.DeviceInterface.FilePath, FileAccess.Read, FileShare.ReadWrite, IntPtr.Zero, FileMode.Open, 0, IntPtr.Zero);
         if (physicalDrive.IsInvalid)
           continue;
         // This path reuses the provider's device number, so the disk{N} name written below and
         // \\.\PHYSICALDRIVE{N} name the same drive. The sector-size and SMART helpers receive this
         // path rather than the open handle.
-        string formatted = $"\\\\.\\PHYSICALDRIVE{(object) disk1.DeviceNumber}";
+        string physicalDrivePath = $"\\\\.\\PHYSICALDRIVE{disk.DeviceNumber}";
         // Each query returns an all-zero struct when the drive refuses it, so an unsupported
         // property yields zeros and false rather than an exception. For example, a failed trim
         // query writes "0" for both trim keys.
@@ -71,54 +70,54 @@ namespace Diagnostics.Reporters.Helpers
         // line uses it, so a WMI query or helper that throws below cannot leave it open.
         physicalDrive.Dispose();
         PListEntry record = new PListEntry(PListValueType.Dictionary);
-        record.AddChild("Disk_Record_bsdName", new PListEntry(PListValueType.String, $"disk{(object) disk1.DeviceNumber}"));
-        record.AddChild("Disk_Record_totalBytes", new PListEntry(PListValueType.Integer, disk1.Size.ToString()));
+        record.AddChild("Disk_Record_bsdName", new PListEntry(PListValueType.String, $"disk{disk.DeviceNumber}"));
+        record.AddChild("Disk_Record_totalBytes", new PListEntry(PListValueType.Integer, disk.Size.ToString()));
         // Win32_DiskDrive.Index is matched to the provider's device number, which ties this WMI
         // row to the same drive as the handle.
-        ManagementObjectSearcher objectSearcher1 = new ManagementObjectSearcher($"SELECT * FROM win32_DiskDrive WHERE Index = {(object) disk1.DeviceNumber}");
+        ManagementObjectSearcher driveSearcher = new ManagementObjectSearcher($"SELECT * FROM win32_DiskDrive WHERE Index = {disk.DeviceNumber}");
         // Only the first matching row is used because of the break at the end of the body. If no
         // row matches, the identity, model, serial, firmware and free-bytes keys are all missing
         // from this record.
-        foreach (ManagementBaseObject managementBaseObject1 in objectSearcher1.Get())
+        foreach (ManagementBaseObject drive in driveSearcher.Get())
         {
-          PListEntry entry = new PListEntry(PListValueType.Dictionary);
+          PListEntry diskIdentity = new PListEntry(PListValueType.Dictionary);
           // GetWMIValue turns a missing SCSI property into "0", so a drive without SCSI addressing
           // reports 0 for bus, unit and target.
-          entry.AddChild("Disk_Identity_busID", new PListEntry(PListValueType.Integer, TSRRecordHelper.GetWMIValue(managementBaseObject1["SCSIBus"])));
-          entry.AddChild("Disk_Identity_lun", new PListEntry(PListValueType.Integer, TSRRecordHelper.GetWMIValue(managementBaseObject1["SCSILogicalUnit"])));
-          entry.AddChild("Disk_Identity_targetID", new PListEntry(PListValueType.Integer, TSRRecordHelper.GetWMIValue(managementBaseObject1["SCSITargetId"])));
+          diskIdentity.AddChild("Disk_Identity_busID", new PListEntry(PListValueType.Integer, TSRRecordHelper.GetWMIValue(drive["SCSIBus"])));
+          diskIdentity.AddChild("Disk_Identity_lun", new PListEntry(PListValueType.Integer, TSRRecordHelper.GetWMIValue(drive["SCSILogicalUnit"])));
+          diskIdentity.AddChild("Disk_Identity_targetID", new PListEntry(PListValueType.Integer, TSRRecordHelper.GetWMIValue(drive["SCSITargetId"])));
           // BusType comes from the device-descriptor query, not from WMI, so it holds its default
           // value when that query failed.
-          entry.AddChild("Disk_Identity_type", new PListEntry(PListValueType.Integer, storageDeviceDescriptor.BusType.ToString()));
-          record.AddChild("Disk_Record_diskIdent", entry);
-          record.AddChild("Disk_Record_model", new PListEntry(PListValueType.String, TSRRecordHelper.GetWMIValue(managementBaseObject1["Model"])));
-          record.AddChild("Disk_Record_serialNumber", new PListEntry(PListValueType.String, TSRRecordHelper.GetWMIValue(managementBaseObject1["SerialNumber"])));
+          diskIdentity.AddChild("Disk_Identity_type", new PListEntry(PListValueType.Integer, storageDeviceDescriptor.BusType.ToString()));
+          record.AddChild("Disk_Record_diskIdent", diskIdentity);
+          record.AddChild("Disk_Record_model", new PListEntry(PListValueType.String, TSRRecordHelper.GetWMIValue(drive["Model"])));
+          record.AddChild("Disk_Record_serialNumber", new PListEntry(PListValueType.String, TSRRecordHelper.GetWMIValue(drive["SerialNumber"])));
           // Trim strips leading and trailing whitespace from the firmware text; a missing value
           // arrives as "0" and is kept as it is.
-          record.AddChild("Disk_Record_firmware", new PListEntry(PListValueType.String, TSRRecordHelper.GetWMIValue(managementBaseObject1["FirmwareRevision"]).Trim()));
-          // num sums the sizes of every logical disk found on this drive's partitions, and what
-          // remains of the drive size is reported as free bytes.
-          ulong num = 0;
+          record.AddChild("Disk_Record_firmware", new PListEntry(PListValueType.String, TSRRecordHelper.GetWMIValue(drive["FirmwareRevision"]).Trim()));
+          // logicalDiskBytes sums the sizes of every logical disk found on this drive's
+          // partitions, and what remains of the drive size is reported as free bytes.
+          ulong logicalDiskBytes = 0;
           // Walks from the drive to its partitions (Win32_DiskDriveToDiskPartition), then from
           // each partition to its logical disks (Win32_LogicalDiskToPartition); a partition with
           // no associated logical disk adds nothing.
-          ManagementObjectSearcher objectSearcher2 = new ManagementObjectSearcher($"ASSOCIATORS OF {{Win32_DiskDrive.DeviceID='{managementBaseObject1["DeviceID"].ToString().Replace("\\", "\\\\")}'}} WHERE AssocClass = Win32_DiskDriveToDiskPartition");
-          foreach (ManagementBaseObject managementObject in objectSearcher2.Get())
+          ManagementObjectSearcher partitionSearcher = new ManagementObjectSearcher($"ASSOCIATORS OF {{Win32_DiskDrive.DeviceID='{drive["DeviceID"].ToString().Replace("\\", "\\\\")}'}} WHERE AssocClass = Win32_DiskDriveToDiskPartition");
+          foreach (ManagementBaseObject partition in partitionSearcher.Get())
           {
-            ManagementObjectSearcher objectSearcher3 = new ManagementObjectSearcher("ASSOCIATORS OF {Win32_DiskPartition.DeviceID='" + managementObject["DeviceID"].ToString() + "'} WHERE AssocClass = Win32_LogicalDiskToPartition");
-            foreach (ManagementBaseObject managementBaseObject2 in objectSearcher3.Get())
-              num += Convert.ToUInt64(managementBaseObject2["Size"]);
+            ManagementObjectSearcher logicalDiskSearcher = new ManagementObjectSearcher("ASSOCIATORS OF {Win32_DiskPartition.DeviceID='" + partition["DeviceID"].ToString() + "'} WHERE AssocClass = Win32_LogicalDiskToPartition");
+            foreach (ManagementBaseObject logicalDisk in logicalDiskSearcher.Get())
+              logicalDiskBytes += Convert.ToUInt64(logicalDisk["Size"]);
           }
           // Example: a 500,000,000,000-byte drive with logical disks of 200,000,000,000 and
           // 250,000,000,000 bytes reports 50,000,000,000, so space in partitions without a logical
           // disk counts as free. Convert.ToUInt64 turns a null Size into 0.
-          record.AddChild("Disk_Record_freeBytes", new PListEntry(PListValueType.Integer, (Convert.ToUInt64(managementBaseObject1["Size"]) - num).ToString()));
+          record.AddChild("Disk_Record_freeBytes", new PListEntry(PListValueType.Integer, (Convert.ToUInt64(drive["Size"]) - logicalDiskBytes).ToString()));
           break;
         }
-        DeviceLocationHelper.GetConnectionTypeForDisk(disk1.DeviceNumber);
+        DeviceLocationHelper.GetConnectionTypeForDisk(disk.DeviceNumber);
         // The connection type is looked up by device number in DeviceLocationHelper and stored as
         // a string.
-        record.AddChild("Disk_Record_deviceLocation", new PListEntry(PListValueType.String, DeviceLocationHelper.GetConnectionTypeForDisk(disk1.DeviceNumber)));
+        record.AddChild("Disk_Record_deviceLocation", new PListEntry(PListValueType.String, DeviceLocationHelper.GetConnectionTypeForDisk(disk.DeviceNumber)));
         // MaximumTransferLength comes from the adapter descriptor, so it is 0 when that query
         // failed.
         record.AddChild("Disk_Record_maxTransferSize", new PListEntry(PListValueType.Integer, storageAdapterDescriptor.MaximumTransferLength.ToString()));
@@ -126,35 +125,35 @@ namespace Diagnostics.Reporters.Helpers
         record.AddChild("Disk_Record_supportsTrim", new PListEntry(PListValueType.Integer, !trimEnabled ? "0" : "1"));
         // A drive without a seek penalty is solid-state; a failed query (Version 0) gives "0".
         record.AddChild("Disk_Record_ssdMedia", new PListEntry(PListValueType.Integer, seekPenalty.Version != 0U && !seekPenalty.IncursSeekPenalty ? "1" : "0"));
-        (int, int) tuple = TSRRecordHelpers.NativeMethods.GetSectorSizes(formatted);
-        record.AddChild("Disk_Record_diskBlockSize", new PListEntry(PListValueType.Integer, tuple.Item2.ToString()));
-        record.AddChild("Disk_Record_sectorSize", new PListEntry(PListValueType.Integer, tuple.Item1.ToString()));
+        (int, int) sectorSizes = TSRRecordHelpers.NativeMethods.GetSectorSizes(physicalDrivePath);
+        record.AddChild("Disk_Record_diskBlockSize", new PListEntry(PListValueType.Integer, sectorSizes.Item2.ToString()));
+        record.AddChild("Disk_Record_sectorSize", new PListEntry(PListValueType.Integer, sectorSizes.Item1.ToString()));
         // SMART data is read through the drive path, but only SecondsOfUse and SmartDisabled are
         // copied from it, each formatted by string interpolation.
-        SmartReader.SmartInfo smartInfo = SmartReader.GetSmartInfo(formatted);
-        record.AddChild("Disk_Record_secondsOfUse", new PListEntry(PListValueType.Integer, $"{(object) smartInfo.SecondsOfUse}"));
-        record.AddChild("Disk_Record_smartDisabled", new PListEntry(PListValueType.Integer, $"{(object) smartInfo.SmartDisabled}"));
+        SmartReader.SmartInfo smartInfo = SmartReader.GetSmartInfo(physicalDrivePath);
+        record.AddChild("Disk_Record_secondsOfUse", new PListEntry(PListValueType.Integer, $"{smartInfo.SecondsOfUse}"));
+        record.AddChild("Disk_Record_smartDisabled", new PListEntry(PListValueType.Integer, $"{smartInfo.SmartDisabled}"));
         // The nested SMART status dictionary is filled with "0" for every key whatever SmartReader
         // returned, so its set of keys never changes.
-        PListEntry entry1 = new PListEntry(PListValueType.Dictionary);
-        entry1.AddChild("SMART_Status_Record_attributeDataValid", new PListEntry(PListValueType.Integer, "0"));
-        entry1.AddChild("SMART_Status_Record_busType", new PListEntry(PListValueType.Integer, "0"));
-        entry1.AddChild("SMART_Status_Record_powerOnHours", new PListEntry(PListValueType.Integer, "0"));
-        entry1.AddChild("SMART_Status_Record_reallocatedSectors", new PListEntry(PListValueType.Integer, "0"));
-        entry1.AddChild("SMART_Status_Record_reallocationEvents", new PListEntry(PListValueType.Integer, "0"));
-        entry1.AddChild("SMART_Status_Record_temperatureKelvins", new PListEntry(PListValueType.Integer, "0"));
-        entry1.AddChild("SMART_Status_Record_totalBytesRead", new PListEntry(PListValueType.Integer, "0"));
-        entry1.AddChild("SMART_Status_Record_totalBytesWritten", new PListEntry(PListValueType.Integer, "0"));
-        entry1.AddChild("SMART_Status_Record_rawTBR", new PListEntry(PListValueType.Integer, "0"));
-        entry1.AddChild("SMART_Status_Record_rawTBW", new PListEntry(PListValueType.Integer, "0"));
-        entry1.AddChild("SMART_Status_Record_criticalWarnings", new PListEntry(PListValueType.Integer, "0"));
-        entry1.AddChild("SMART_Status_Record_mediaWearOutIndicator", new PListEntry(PListValueType.Integer, "0"));
-        entry1.AddChild("SMART_Status_Record_passed", new PListEntry(PListValueType.Integer, "0"));
-        entry1.AddChild("SMART_Status_Record_predictedFailure", new PListEntry(PListValueType.Integer, "0"));
-        entry1.AddChild("SMART_Status_Record_supportsSMART", new PListEntry(PListValueType.Integer, "0"));
-        entry1.AddChild("SMART_Status_Record_uncorrectableErrors", new PListEntry(PListValueType.Integer, "0"));
-        entry1.AddChild("SMART_Status_Record_unreliableSectors", new PListEntry(PListValueType.Integer, "0"));
-        record.AddChild("Disk_Record_smartRec", entry1);
+        PListEntry smartStatus = new PListEntry(PListValueType.Dictionary);
+        smartStatus.AddChild("SMART_Status_Record_attributeDataValid", new PListEntry(PListValueType.Integer, "0"));
+        smartStatus.AddChild("SMART_Status_Record_busType", new PListEntry(PListValueType.Integer, "0"));
+        smartStatus.AddChild("SMART_Status_Record_powerOnHours", new PListEntry(PListValueType.Integer, "0"));
+        smartStatus.AddChild("SMART_Status_Record_reallocatedSectors", new PListEntry(PListValueType.Integer, "0"));
+        smartStatus.AddChild("SMART_Status_Record_reallocationEvents", new PListEntry(PListValueType.Integer, "0"));
+        smartStatus.AddChild("SMART_Status_Record_temperatureKelvins", new PListEntry(PListValueType.Integer, "0"));
+        smartStatus.AddChild("SMART_Status_Record_totalBytesRead", new PListEntry(PListValueType.Integer, "0"));
+        smartStatus.AddChild("SMART_Status_Record_totalBytesWritten", new PListEntry(PListValueType.Integer, "0"));
+        smartStatus.AddChild("SMART_Status_Record_rawTBR", new PListEntry(PListValueType.Integer, "0"));
+        smartStatus.AddChild("SMART_Status_Record_rawTBW", new PListEntry(PListValueType.Integer, "0"));
+        smartStatus.AddChild("SMART_Status_Record_criticalWarnings", new PListEntry(PListValueType.Integer, "0"));
+        smartStatus.AddChild("SMART_Status_Record_mediaWearOutIndicator", new PListEntry(PListValueType.Integer, "0"));
+        smartStatus.AddChild("SMART_Status_Record_passed", new PListEntry(PListValueType.Integer, "0"));
+        smartStatus.AddChild("SMART_Status_Record_predictedFailure", new PListEntry(PListValueType.Integer, "0"));
+        smartStatus.AddChild("SMART_Status_Record_supportsSMART", new PListEntry(PListValueType.Integer, "0"));
+        smartStatus.AddChild("SMART_Status_Record_uncorrectableErrors", new PListEntry(PListValueType.Integer, "0"));
+        smartStatus.AddChild("SMART_Status_Record_unreliableSectors", new PListEntry(PListValueType.Integer, "0"));
+        record.AddChild("Disk_Record_smartRec", smartStatus);
         TSRRecordHelper.UnimplementedDiskRecProperties(record);
         diskRecArray.AddChild(record);
       }
@@ -164,17 +163,17 @@ namespace Diagnostics.Reporters.Helpers
     {
       switch (TSRRecordHelpers.NativeMethods.GetModelString(physicalDrivePath).ToLowerInvariant())
       {
-        case var m4 when m4.Contains("nvme"):
+        case var model when model.Contains("nvme"):
           return "0";
-        case var m3 when m3.Contains("sata"):
+        case var model when model.Contains("sata"):
           return "0";
-        case var m2 when m2.Contains("usb"):
+        case var model when model.Contains("usb"):
           return "0";
-        case var m1 when m1.Contains("scsi") || m1.Contains("sas"):
+        case var model when model.Contains("scsi") || model.Contains("sas"):
           return "0";
-        case var m0 when m0.Contains("raid"):
+        case var model when model.Contains("raid"):
           return "0";
-        case var m4 when m4.Contains("pci") || m4.Contains("pcie"):
+        case var model when model.Contains("pci") || model.Contains("pcie"):
           return "0";
         default:
           return "0";
@@ -213,24 +212,24 @@ namespace Diagnostics.Reporters.Helpers
       diskRecDict.AddChild("Disk_Record_containsRootVolume", new PListEntry(PListValueType.Integer, "0"));
       diskRecDict.AddChild("Disk_Record_diskID", new PListEntry(PListValueType.Integer, "0"));
       diskRecDict.AddChild("Disk_Record_diskLabel", new PListEntry(PListValueType.String, "0"));
-      PListEntry entry1 = new PListEntry(PListValueType.Dictionary);
-      entry1.AddChild("Enclosure_Info_connectionSpeed", new PListEntry(PListValueType.Integer, "0"));
-      entry1.AddChild("Enclosure_Info_connectionType", new PListEntry(PListValueType.Integer, "0"));
-      entry1.AddChild("Enclosure_Info_make", new PListEntry(PListValueType.Integer, "0"));
-      entry1.AddChild("Enclosure_Info_model", new PListEntry(PListValueType.Integer, "0"));
-      entry1.AddChild("Enclosure_Info_slotNumber", new PListEntry(PListValueType.Integer, "0"));
-      entry1.AddChild("Enclosure_Info_valid", new PListEntry(PListValueType.Integer, "0"));
-      diskRecDict.AddChild("Disk_Record_enclosureInfo", entry1);
+      PListEntry enclosureInfo = new PListEntry(PListValueType.Dictionary);
+      enclosureInfo.AddChild("Enclosure_Info_connectionSpeed", new PListEntry(PListValueType.Integer, "0"));
+      enclosureInfo.AddChild("Enclosure_Info_connectionType", new PListEntry(PListValueType.Integer, "0"));
+      enclosureInfo.AddChild("Enclosure_Info_make", new PListEntry(PListValueType.Integer, "0"));
+      enclosureInfo.AddChild("Enclosure_Info_model", new PListEntry(PListValueType.Integer, "0"));
+      enclosureInfo.AddChild("Enclosure_Info_slotNumber", new PListEntry(PListValueType.Integer, "0"));
+      enclosureInfo.AddChild("Enclosure_Info_valid", new PListEntry(PListValueType.Integer, "0"));
+      diskRecDict.AddChild("Disk_Record_enclosureInfo", enclosureInfo);
       diskRecDict.AddChild("Disk_Record_driverType", new PListEntry(PListValueType.Integer, "0"));
       diskRecDict.AddChild("Disk_Record_ioErrors", new PListEntry(PListValueType.Integer, "0"));
       diskRecDict.AddChild("Disk_Record_isAPFS", new PListEntry(PListValueType.Integer, "0"));
       diskRecDict.AddChild("Disk_Record_isCoreStorage", new PListEntry(PListValueType.Integer, "0"));
       diskRecDict.AddChild("Disk_Record_multiLUN", new PListEntry(PListValueType.Integer, "0"));
-      PListEntry entry2 = new PListEntry(PListValueType.Dictionary);
-      entry2.AddChild("Driver_Object_objectNumber", new PListEntry(PListValueType.Integer, "0"));
-      entry2.AddChild("Driver_Object_objectPtr", new PListEntry(PListValueType.Integer, "0"));
-      entry2.AddChild("Driver_Object_pad", new PListEntry(PListValueType.Integer, "0"));
-      diskRecDict.AddChild("Disk_Record_objectRef", entry2);
+      PListEntry objectRef = new PListEntry(PListValueType.Dictionary);
+      objectRef.AddChild("Driver_Object_objectNumber", new PListEntry(PListValueType.Integer, "0"));
+      objectRef.AddChild("Driver_Object_objectPtr", new PListEntry(PListValueType.Integer, "0"));
+      objectRef.AddChild("Driver_Object_pad", new PListEntry(PListValueType.Integer, "0"));
+      diskRecDict.AddChild("Disk_Record_objectRef", objectRef);
       diskRecDict.AddChild("Disk_Record_partitionMapNeedsRepair", new PListEntry(PListValueType.Integer, "0"));
       diskRecDict.AddChild("Disk_Record_partitionMapType", new PListEntry(PListValueType.Integer, "0"));
       diskRecDict.AddChild("Disk_Record_sizeOfLargestFreePartition", new PListEntry(PListValueType.Integer, "0"));
@@ -250,27 +249,27 @@ namespace Diagnostics.Reporters.Helpers
     /// </summary>
     internal static void AddDiskRootedConnectionRecs(PListEntry rootedDiskRecArray)
     {
-      StorageProvider storageProvider = new StorageProvider((IDeviceProvider) new LocalDeviceProvider());
+      StorageProvider storageProvider = new StorageProvider(new LocalDeviceProvider());
       ((IStartable) storageProvider).Start();
-      foreach (IDisk disk in (IEnumerable<IDisk>) ((IStorageProvider) storageProvider).Disks)
+      foreach (IDisk disk in ((IStorageProvider) storageProvider).Disks)
       {
-        PListEntry record1 = new PListEntry(PListValueType.Array);
-        PListEntry record2 = new PListEntry(PListValueType.Dictionary);
-        PListEntry entry1 = new PListEntry(PListValueType.Dictionary);
-        entry1.AddChild("Driver_Object_objectNumber", new PListEntry(PListValueType.Integer, "0"));
-        entry1.AddChild("Driver_Object_objectPtr", new PListEntry(PListValueType.Integer, "0"));
-        entry1.AddChild("Driver_Object_pad", new PListEntry(PListValueType.Integer, "0"));
-        record2.AddChild("Connection_Record_DriverObject_leafRef", entry1);
-        PListEntry entry2 = new PListEntry(PListValueType.Dictionary);
-        entry2.AddChild("Driver_Object_objectNumber", new PListEntry(PListValueType.Integer, "0"));
-        entry2.AddChild("Driver_Object_objectPtr", new PListEntry(PListValueType.Integer, "0"));
-        entry2.AddChild("Driver_Object_pad", new PListEntry(PListValueType.Integer, "0"));
-        record2.AddChild("Connection_Record_DriverObject_rootRef", entry2);
-        record2.AddChild("Connection_Record_pad", new PListEntry(PListValueType.Integer, "0"));
-        record2.AddChild("Connection_Record_state", new PListEntry(PListValueType.Integer, "0"));
-        record2.AddChild("Connection_Record_stripeUnitIndex", new PListEntry(PListValueType.Integer, "0"));
-        record1.AddChild(record2);
-        rootedDiskRecArray.AddChild(record1);
+        PListEntry connectionArray = new PListEntry(PListValueType.Array);
+        PListEntry connectionRecord = new PListEntry(PListValueType.Dictionary);
+        PListEntry leafRef = new PListEntry(PListValueType.Dictionary);
+        leafRef.AddChild("Driver_Object_objectNumber", new PListEntry(PListValueType.Integer, "0"));
+        leafRef.AddChild("Driver_Object_objectPtr", new PListEntry(PListValueType.Integer, "0"));
+        leafRef.AddChild("Driver_Object_pad", new PListEntry(PListValueType.Integer, "0"));
+        connectionRecord.AddChild("Connection_Record_DriverObject_leafRef", leafRef);
+        PListEntry rootRef = new PListEntry(PListValueType.Dictionary);
+        rootRef.AddChild("Driver_Object_objectNumber", new PListEntry(PListValueType.Integer, "0"));
+        rootRef.AddChild("Driver_Object_objectPtr", new PListEntry(PListValueType.Integer, "0"));
+        rootRef.AddChild("Driver_Object_pad", new PListEntry(PListValueType.Integer, "0"));
+        connectionRecord.AddChild("Connection_Record_DriverObject_rootRef", rootRef);
+        connectionRecord.AddChild("Connection_Record_pad", new PListEntry(PListValueType.Integer, "0"));
+        connectionRecord.AddChild("Connection_Record_state", new PListEntry(PListValueType.Integer, "0"));
+        connectionRecord.AddChild("Connection_Record_stripeUnitIndex", new PListEntry(PListValueType.Integer, "0"));
+        connectionArray.AddChild(connectionRecord);
+        rootedDiskRecArray.AddChild(connectionArray);
       }
     }
 
@@ -291,9 +290,9 @@ namespace Diagnostics.Reporters.Helpers
         string mountPoint = (volume["DriveLetter"]?.ToString() ?? "") + "\\";
         uint volumeFlags = TSRRecordHelper.GetVolumeFlags(mountPoint);
         record.AddChild("Volume_Record_bootable", new PListEntry(PListValueType.Integer, TSRRecordHelper.CheckBootable(mountPoint)));
-        // str stays empty when no partition is found, so such a volume still gets a record, with
-        // an empty bsdName.
-        string str = "";
+        // bsdName stays empty when no partition is found, so such a volume still gets a record,
+        // with an empty bsdName.
+        string bsdName = "";
         string partitionFromVolume = TSRRecordHelper.GetPartitionFromVolume(volume);
         if (partitionFromVolume != null)
         {
@@ -302,23 +301,23 @@ namespace Diagnostics.Reporters.Helpers
           // Example: the partition ID "Disk #1, Partition #2" gives disk 1 and partition index 1,
           // so the name is disk1s2. If only the disk number parses, the name is disk1.
           if (diskNumberFromPartition >= 0 && partitionNumber >= 0)
-            str = $"disk{(object) diskNumberFromPartition}s{(object) (partitionNumber + 1)}";
+            bsdName = $"disk{diskNumberFromPartition}s{partitionNumber + 1}";
           else if (diskNumberFromPartition >= 0)
-            str = $"disk{(object) diskNumberFromPartition}";
+            bsdName = $"disk{diskNumberFromPartition}";
           else
             break;
         }
-        record.AddChild("Volume_Record_bsdName", new PListEntry(PListValueType.String, str));
+        record.AddChild("Volume_Record_bsdName", new PListEntry(PListValueType.String, bsdName));
         // Bit 1 of the file-system flags is reported as caseSensitive. The flags are 0 when
         // GetVolumeInformation fails, so both flag-based keys then read "0".
         record.AddChild("Volume_Record_caseSensitive", new PListEntry(PListValueType.Integer, (volumeFlags & 1U) != 0U ? "1" : "0"));
         record.AddChild("Volume_Record_encrypted", new PListEntry(PListValueType.Integer, TSRRecordHelper.GetEncryptionStatus(deviceId)));
-        TSRRecordHelper.VolumeFormat result;
+        TSRRecordHelper.VolumeFormat format;
         // TryParse is case-sensitive and matches enum member names, so "NTFS" gives 7 while
         // "FAT32" or "exFAT" fall through to 8. A missing FileSystem arrives as "0", which
         // TryParse reads as the numeric value 0.
-        bool num = Enum.TryParse<TSRRecordHelper.VolumeFormat>(TSRRecordHelper.GetWMIValue(volume["FileSystem"]), out result);
-        record.AddChild("Volume_Record_format", new PListEntry(PListValueType.Integer, num ? ((int) result).ToString() : 8.ToString()));
+        bool isKnownFormat = Enum.TryParse<TSRRecordHelper.VolumeFormat>(TSRRecordHelper.GetWMIValue(volume["FileSystem"]), out format);
+        record.AddChild("Volume_Record_format", new PListEntry(PListValueType.Integer, isKnownFormat ? ((int) format).ToString() : ((int) TSRRecordHelper.VolumeFormat.Other).ToString()));
         // FreeSpace and Capacity are copied as WMI's decimal text, or "0" if missing.
         record.AddChild("Volume_Record_freeBytes", new PListEntry(PListValueType.Integer, TSRRecordHelper.GetWMIValue(volume["FreeSpace"])));
         record.AddChild("Volume_Record_journaled", new PListEntry(PListValueType.Integer, (volumeFlags & 33554432U) != 0U ? "1" : "0"));
@@ -350,11 +349,11 @@ namespace Diagnostics.Reporters.Helpers
       volumeRec.AddChild("Volume_Record_missingDisks", new PListEntry(PListValueType.Integer, "0"));
       volumeRec.AddChild("Volume_Record_numberMountableVolumes", new PListEntry(PListValueType.Integer, "0"));
       volumeRec.AddChild("Volume_Record_numberStripeUnits", new PListEntry(PListValueType.Integer, "0"));
-      PListEntry entry = new PListEntry(PListValueType.Dictionary);
-      entry.AddChild("Driver_Object_objectNumber", new PListEntry(PListValueType.Integer, "0"));
-      entry.AddChild("Driver_Object_objectPtr", new PListEntry(PListValueType.Integer, "0"));
-      entry.AddChild("Driver_Object_pad", new PListEntry(PListValueType.Integer, "0"));
-      volumeRec.AddChild("Volume_Record_objectRef", entry);
+      PListEntry objectRef = new PListEntry(PListValueType.Dictionary);
+      objectRef.AddChild("Driver_Object_objectNumber", new PListEntry(PListValueType.Integer, "0"));
+      objectRef.AddChild("Driver_Object_objectPtr", new PListEntry(PListValueType.Integer, "0"));
+      objectRef.AddChild("Driver_Object_pad", new PListEntry(PListValueType.Integer, "0"));
+      volumeRec.AddChild("Volume_Record_objectRef", objectRef);
       volumeRec.AddChild("Volume_Record_optimization", new PListEntry(PListValueType.Integer, "0"));
       volumeRec.AddChild("Volume_Record_raidLevel", new PListEntry(PListValueType.Integer, "0"));
       volumeRec.AddChild("Volume_Record_softRAIDDriverVersion.whole", new PListEntry(PListValueType.Integer, "0"));
@@ -383,10 +382,10 @@ namespace Diagnostics.Reporters.Helpers
       {
         // Backslashes are doubled because WQL string literals treat a backslash as an escape
         // character, and volume IDs contain several.
-        string str = TSRRecordHelper.GetWMIValue(volume["DeviceID"]).Replace("\\", "\\\\");
-        ManagementObjectSearcher objectSearcher = new ManagementObjectSearcher("ASSOCIATORS OF {Win32_Volume.DeviceID='" + str + "'} WHERE AssocClass = Win32_LogicalDiskToPartition");
-        foreach (ManagementBaseObject managementBaseObject in objectSearcher.Get())
-          return managementBaseObject["DeviceID"].ToString();
+        string volumeId = TSRRecordHelper.GetWMIValue(volume["DeviceID"]).Replace("\\", "\\\\");
+        ManagementObjectSearcher objectSearcher = new ManagementObjectSearcher("ASSOCIATORS OF {Win32_Volume.DeviceID='" + volumeId + "'} WHERE AssocClass = Win32_LogicalDiskToPartition");
+        foreach (ManagementBaseObject partition in objectSearcher.Get())
+          return partition["DeviceID"].ToString();
       }
       catch
       {
@@ -397,15 +396,15 @@ namespace Diagnostics.Reporters.Helpers
       {
         // The drive letter, such as "C:", is the key of Win32_LogicalDisk and contains no
         // backslash to escape.
-        string deviceId = volume["DriveLetter"]?.ToString();
-        ManagementObjectSearcher objectSearcher = new ManagementObjectSearcher("ASSOCIATORS OF {Win32_LogicalDisk.DeviceID='" + deviceId + "'} WHERE AssocClass = Win32_LogicalDiskToPartition");
-        foreach (ManagementBaseObject managementBaseObject in objectSearcher.Get())
-          return managementBaseObject["DeviceID"].ToString();
+        string driveLetter = volume["DriveLetter"]?.ToString();
+        ManagementObjectSearcher objectSearcher = new ManagementObjectSearcher("ASSOCIATORS OF {Win32_LogicalDisk.DeviceID='" + driveLetter + "'} WHERE AssocClass = Win32_LogicalDiskToPartition");
+        foreach (ManagementBaseObject partition in objectSearcher.Get())
+          return partition["DeviceID"].ToString();
       }
       catch
       {
       }
-      return (string) null;
+      return null;
     }
 
     /// <summary>
@@ -416,14 +415,14 @@ namespace Diagnostics.Reporters.Helpers
     {
       try
       {
-        foreach (string str in partitionDeviceID.Split(','))
+        foreach (string part in partitionDeviceID.Split(','))
         {
-          if (str.Trim().StartsWith("Partition #"))
+          if (part.Trim().StartsWith("Partition #"))
           {
             int result;
             // Substring(11) skips the 11 characters of "Partition #", so "Partition #1" leaves "1"
             // and 0 is returned; AddVolumeRecs adds the 1 back when it builds the name.
-            if (int.TryParse(str.Trim().Substring(11), out result))
+            if (int.TryParse(part.Trim().Substring(11), out result))
               return result - 1;
           }
         }
@@ -442,13 +441,13 @@ namespace Diagnostics.Reporters.Helpers
     {
       try
       {
-        foreach (string str in partitionDeviceID.Split(','))
+        foreach (string part in partitionDeviceID.Split(','))
         {
-          if (str.Trim().StartsWith("Disk #"))
+          if (part.Trim().StartsWith("Disk #"))
           {
             int result;
             // Substring(6) drops the six characters of "Disk #".
-            if (int.TryParse(str.Trim().Substring(6), out result))
+            if (int.TryParse(part.Trim().Substring(6), out result))
               return result;
           }
         }
@@ -471,8 +470,8 @@ namespace Diagnostics.Reporters.Helpers
         ManagementObjectSearcher objectSearcher = new ManagementObjectSearcher("root\\CIMV2\\Security\\MicrosoftVolumeEncryption", "SELECT * FROM Win32_EncryptableVolume");
         foreach (ManagementObject managementObject in objectSearcher.Get())
         {
-          string str = managementObject["DeviceID"].ToString();
-          if (volumeDeviceID.Contains(str))
+          string encryptableDeviceId = managementObject["DeviceID"].ToString();
+          if (volumeDeviceID.Contains(encryptableDeviceId))
             return Convert.ToUInt32(managementObject["ProtectionStatus"]) != 1U ? "0" : "1";
         }
       }
@@ -489,45 +488,45 @@ namespace Diagnostics.Reporters.Helpers
     /// </summary>
     private static string GetTotalDisks(ManagementObject volume)
     {
-      bool flag = false;
-      int num = 0;
+      bool foundDrives = false;
+      int diskCount = 0;
       try
       {
-        string str = TSRRecordHelper.GetWMIValue(volume["DeviceID"]).Replace("\\", "\\\\");
-        ManagementObjectSearcher objectSearcher1 = new ManagementObjectSearcher("ASSOCIATORS OF {Win32_Volume.DeviceID='" + str + "'} WHERE AssocClass = Win32_LogicalDiskToPartition");
-        foreach (ManagementBaseObject managementBaseObject in objectSearcher1.Get())
+        string volumeId = TSRRecordHelper.GetWMIValue(volume["DeviceID"]).Replace("\\", "\\\\");
+        ManagementObjectSearcher partitionSearcher = new ManagementObjectSearcher("ASSOCIATORS OF {Win32_Volume.DeviceID='" + volumeId + "'} WHERE AssocClass = Win32_LogicalDiskToPartition");
+        foreach (ManagementBaseObject partition in partitionSearcher.Get())
         {
-          string deviceId = managementBaseObject["DeviceID"].ToString();
-          ManagementObjectSearcher objectSearcher2 = new ManagementObjectSearcher("ASSOCIATORS OF {Win32_DiskPartition.DeviceID='" + deviceId + "'} WHERE AssocClass = Win32_DiskDriveToDiskPartition");
-          foreach (ManagementBaseObject managementObject in objectSearcher2.Get())
+          string partitionId = partition["DeviceID"].ToString();
+          ManagementObjectSearcher driveSearcher = new ManagementObjectSearcher("ASSOCIATORS OF {Win32_DiskPartition.DeviceID='" + partitionId + "'} WHERE AssocClass = Win32_DiskDriveToDiskPartition");
+          foreach (ManagementBaseObject drive in driveSearcher.Get())
           {
             // The discarded cast throws if a row is not a ManagementObject, and the surrounding
             // catch absorbs that; every drive row adds one.
-            _ = (ManagementObject) managementObject;
-            ++num;
+            _ = (ManagementObject) drive;
+            ++diskCount;
           }
         }
-        // flag records that the first walk found a drive. When it threw or returned no rows, the
-        // drive-letter walk below counts instead.
-        flag = num > 0;
+        // foundDrives records that the first walk found a drive. When it threw or returned no
+        // rows, the drive-letter walk below counts instead.
+        foundDrives = diskCount > 0;
       }
       catch
       {
       }
       try
       {
-        if (!flag)
+        if (!foundDrives)
         {
-          string deviceId1 = volume["DriveLetter"]?.ToString();
-          ManagementObjectSearcher objectSearcher1 = new ManagementObjectSearcher("ASSOCIATORS OF {Win32_LogicalDisk.DeviceID='" + deviceId1 + "'} WHERE AssocClass = Win32_LogicalDiskToPartition");
-          foreach (ManagementBaseObject managementBaseObject in objectSearcher1.Get())
+          string driveLetter = volume["DriveLetter"]?.ToString();
+          ManagementObjectSearcher partitionSearcher = new ManagementObjectSearcher("ASSOCIATORS OF {Win32_LogicalDisk.DeviceID='" + driveLetter + "'} WHERE AssocClass = Win32_LogicalDiskToPartition");
+          foreach (ManagementBaseObject partition in partitionSearcher.Get())
           {
-            string deviceId2 = managementBaseObject["DeviceID"].ToString();
-            ManagementObjectSearcher objectSearcher2 = new ManagementObjectSearcher("ASSOCIATORS OF {Win32_DiskPartition.DeviceID='" + deviceId2 + "'} WHERE AssocClass = Win32_DiskDriveToDiskPartition");
-            foreach (ManagementBaseObject managementObject in objectSearcher2.Get())
+            string partitionId = partition["DeviceID"].ToString();
+            ManagementObjectSearcher driveSearcher = new ManagementObjectSearcher("ASSOCIATORS OF {Win32_DiskPartition.DeviceID='" + partitionId + "'} WHERE AssocClass = Win32_DiskDriveToDiskPartition");
+            foreach (ManagementBaseObject drive in driveSearcher.Get())
             {
-              _ = (ManagementObject) managementObject;
-              ++num;
+              _ = (ManagementObject) drive;
+              ++diskCount;
             }
           }
         }
@@ -535,7 +534,7 @@ namespace Diagnostics.Reporters.Helpers
       catch
       {
       }
-      return num.ToString();
+      return diskCount.ToString();
     }
 
     /// <summary>
@@ -544,12 +543,9 @@ namespace Diagnostics.Reporters.Helpers
     /// </summary>
     private static uint GetVolumeFlags(string mountPoint)
     {
-      int capacity1 = 261;
-      StringBuilder lpVolumeNameBuffer = new StringBuilder(capacity1);
-      int capacity2 = 261;
-      StringBuilder lpFileSystemNameBuffer = new StringBuilder(capacity2);
-      uint lpFileSystemFlags;
-      return !TSRRecordHelpers.NativeMethods.GetVolumeInformation(mountPoint, lpVolumeNameBuffer, lpVolumeNameBuffer.Capacity, out uint _, out uint _, out lpFileSystemFlags, lpFileSystemNameBuffer, lpFileSystemNameBuffer.Capacity) ? 0U : lpFileSystemFlags;
+      StringBuilder lpVolumeNameBuffer = new StringBuilder(261);
+      StringBuilder lpFileSystemNameBuffer = new StringBuilder(261);
+      return !TSRRecordHelpers.NativeMethods.GetVolumeInformation(mountPoint, lpVolumeNameBuffer, lpVolumeNameBuffer.Capacity, out uint _, out uint _, out uint lpFileSystemFlags, lpFileSystemNameBuffer, lpFileSystemNameBuffer.Capacity) ? 0U : lpFileSystemFlags;
     }
 
     /// <summary>
@@ -575,29 +571,29 @@ namespace Diagnostics.Reporters.Helpers
     internal static void AddVolumeRootedConnectionRecs(
       PListEntry volumeRootedConnectionRecsArray)
     {
-      StorageProvider storageProvider = new StorageProvider((IDeviceProvider) new LocalDeviceProvider());
+      StorageProvider storageProvider = new StorageProvider(new LocalDeviceProvider());
       ((IStartable) storageProvider).Start();
-      foreach (IDisk disk in (IEnumerable<IDisk>) ((IStorageProvider) storageProvider).Disks)
+      foreach (IDisk disk in ((IStorageProvider) storageProvider).Disks)
       {
         foreach (IVolume relatedVolume in disk.RelatedVolumes)
         {
-          PListEntry record1 = new PListEntry(PListValueType.Array);
-          PListEntry record2 = new PListEntry(PListValueType.Dictionary);
-          PListEntry entry1 = new PListEntry(PListValueType.Dictionary);
-          entry1.AddChild("Driver_Object_objectNumber", new PListEntry(PListValueType.Integer, "0"));
-          entry1.AddChild("Driver_Object_objectPtr", new PListEntry(PListValueType.Integer, "0"));
-          entry1.AddChild("Driver_Object_pad", new PListEntry(PListValueType.Integer, "0"));
-          record2.AddChild("Connection_Record_DriverObject_leafRef", entry1);
-          PListEntry entry2 = new PListEntry(PListValueType.Dictionary);
-          entry2.AddChild("Driver_Object_objectNumber", new PListEntry(PListValueType.Integer, "0"));
-          entry2.AddChild("Driver_Object_objectPtr", new PListEntry(PListValueType.Integer, "0"));
-          entry2.AddChild("Driver_Object_pad", new PListEntry(PListValueType.Integer, "0"));
-          record2.AddChild("Connection_Record_DriverObject_rootRef", entry2);
-          record2.AddChild("Connection_Record_pad", new PListEntry(PListValueType.Integer, "0"));
-          record2.AddChild("Connection_Record_state", new PListEntry(PListValueType.Integer, "0"));
-          record2.AddChild("Connection_Record_stripeUnitIndex", new PListEntry(PListValueType.Integer, "0"));
-          record1.AddChild(record2);
-          volumeRootedConnectionRecsArray.AddChild(record1);
+          PListEntry connectionArray = new PListEntry(PListValueType.Array);
+          PListEntry connectionRecord = new PListEntry(PListValueType.Dictionary);
+          PListEntry leafRef = new PListEntry(PListValueType.Dictionary);
+          leafRef.AddChild("Driver_Object_objectNumber", new PListEntry(PListValueType.Integer, "0"));
+          leafRef.AddChild("Driver_Object_objectPtr", new PListEntry(PListValueType.Integer, "0"));
+          leafRef.AddChild("Driver_Object_pad", new PListEntry(PListValueType.Integer, "0"));
+          connectionRecord.AddChild("Connection_Record_DriverObject_leafRef", leafRef);
+          PListEntry rootRef = new PListEntry(PListValueType.Dictionary);
+          rootRef.AddChild("Driver_Object_objectNumber", new PListEntry(PListValueType.Integer, "0"));
+          rootRef.AddChild("Driver_Object_objectPtr", new PListEntry(PListValueType.Integer, "0"));
+          rootRef.AddChild("Driver_Object_pad", new PListEntry(PListValueType.Integer, "0"));
+          connectionRecord.AddChild("Connection_Record_DriverObject_rootRef", rootRef);
+          connectionRecord.AddChild("Connection_Record_pad", new PListEntry(PListValueType.Integer, "0"));
+          connectionRecord.AddChild("Connection_Record_state", new PListEntry(PListValueType.Integer, "0"));
+          connectionRecord.AddChild("Connection_Record_stripeUnitIndex", new PListEntry(PListValueType.Integer, "0"));
+          connectionArray.AddChild(connectionRecord);
+          volumeRootedConnectionRecsArray.AddChild(connectionArray);
         }
       }
     }
@@ -625,28 +621,28 @@ namespace Diagnostics.Reporters.Helpers
       where T : struct
     {
       // QueryType 0 asks the driver for the property descriptor itself.
-      TSRRecordHelpers.NativeMethods.STORAGE_PROPERTY_QUERY structure = new TSRRecordHelpers.NativeMethods.STORAGE_PROPERTY_QUERY()
+      TSRRecordHelpers.NativeMethods.STORAGE_PROPERTY_QUERY query = new TSRRecordHelpers.NativeMethods.STORAGE_PROPERTY_QUERY()
       {
         PropertyId = (int) propertyId,
         QueryType = 0,
         AdditionalParameters = new byte[1]
       };
-      int byteCount = Marshal.SizeOf(typeof (TSRRecordHelpers.NativeMethods.STORAGE_PROPERTY_QUERY));
-      IntPtr num = Marshal.AllocHGlobal(byteCount);
-      Marshal.StructureToPtr<TSRRecordHelpers.NativeMethods.STORAGE_PROPERTY_QUERY>(structure, num, false);
+      int querySize = Marshal.SizeOf(typeof (TSRRecordHelpers.NativeMethods.STORAGE_PROPERTY_QUERY));
+      IntPtr queryPointer = Marshal.AllocHGlobal(querySize);
+      Marshal.StructureToPtr<TSRRecordHelpers.NativeMethods.STORAGE_PROPERTY_QUERY>(query, queryPointer, false);
       byte[] lpOutBuffer = new byte[512];
       int lpBytesReturned = 0;
-      bool flag = TSRRecordHelpers.NativeMethods.DeviceIoControl(handle, IOCTL_STORAGE_QUERY_PROPERTY, num, byteCount, lpOutBuffer, lpOutBuffer.Length, ref lpBytesReturned, IntPtr.Zero);
-      Marshal.FreeHGlobal(num);
-      if (!flag)
+      bool succeeded = TSRRecordHelpers.NativeMethods.DeviceIoControl(handle, IOCTL_STORAGE_QUERY_PROPERTY, queryPointer, querySize, lpOutBuffer, lpOutBuffer.Length, ref lpBytesReturned, IntPtr.Zero);
+      Marshal.FreeHGlobal(queryPointer);
+      if (!succeeded)
         return new T();
       // The buffer is pinned so the garbage collector cannot move it while PtrToStructure reads
       // from its address. T is read from the start of the buffer, and the pin is released right
       // after.
-      GCHandle gcHandle = GCHandle.Alloc((object) lpOutBuffer, GCHandleType.Pinned);
-      T structure1 = Marshal.PtrToStructure<T>(gcHandle.AddrOfPinnedObject());
+      GCHandle gcHandle = GCHandle.Alloc(lpOutBuffer, GCHandleType.Pinned);
+      T descriptor = Marshal.PtrToStructure<T>(gcHandle.AddrOfPinnedObject());
       gcHandle.Free();
-      return structure1;
+      return descriptor;
     }
 
     /// <summary>
