@@ -142,9 +142,9 @@ public static class SmartReader
     {
         // If the path cannot be opened, FileStream throws and the exception reaches the caller;
         // SmartDisabled only reports a failed control call.
-        using (var handle = new FileStream(physicalDrive, FileMode.Open, FileAccess.ReadWrite, FileShare.ReadWrite))
+        using (var driveStream = new FileStream(physicalDrive, FileMode.Open, FileAccess.ReadWrite, FileShare.ReadWrite))
         {
-            var lSafeFileHandle = handle.SafeFileHandle;
+            var handle = driveStream.SafeFileHandle;
             var info = new SmartInfo();
             var ideRegs = new IDERegs()
             {
@@ -159,7 +159,7 @@ public static class SmartReader
 
             // BufferSize 512 matches the SmartData length expected back, and the reserved arrays
             // are given their SizeConst lengths so marshalling fills the whole fixed layout.
-            var sCnInParams = new SENDCMDINPARAMS()
+            var inParams = new SENDCMDINPARAMS()
             {
                 BufferSize = 512,
                 DriveNumber = 0,
@@ -168,27 +168,27 @@ public static class SmartReader
                 Reserved2 = new uint[4]
             };
 
-            var tCnInParamsSize = Marshal.SizeOf(typeof(SENDCMDINPARAMS));
-            var tCnOutParamsSize = Marshal.SizeOf(typeof(SENDCMDOUTPARAMS));
+            var inParamsSize = Marshal.SizeOf(typeof(SENDCMDINPARAMS));
+            var outParamsSize = Marshal.SizeOf(typeof(SENDCMDOUTPARAMS));
 
             // Both unmanaged buffers are released in the finally block, whether the call succeeds,
             // fails or throws.
-            var ptr = Marshal.AllocHGlobal(tCnInParamsSize);
-            var output = Marshal.AllocHGlobal(tCnOutParamsSize);
+            var ptr = Marshal.AllocHGlobal(inParamsSize);
+            var output = Marshal.AllocHGlobal(outParamsSize);
             
             try
             {
                 // fDeleteOld is false because ptr was just allocated and holds no earlier
                 // structure to release.
-                Marshal.StructureToPtr(sCnInParams, ptr, false);
+                Marshal.StructureToPtr(inParams, ptr, false);
 
                 if (!DeviceIoControl(
-                    lSafeFileHandle,
+                    handle,
                     SMART_RCV_DRIVE_DATA,
                     ptr,
-                    tCnInParamsSize,
+                    inParamsSize,
                     output,
-                    tCnOutParamsSize,
+                    outParamsSize,
                     out var returned,
                     IntPtr.Zero))
                 {
@@ -201,7 +201,7 @@ public static class SmartReader
                 
                 // Copies the unmanaged reply into a managed struct, giving a 512-element SmartData
                 // array to parse.
-                var sCnOutParams = Marshal.PtrToStructure<SENDCMDOUTPARAMS>(output);
+                var outParams = Marshal.PtrToStructure<SENDCMDOUTPARAMS>(output);
 
                 info.SmartDisabled = 0;
 
@@ -214,9 +214,9 @@ public static class SmartReader
                     // guard.
                     var offset = 2 + i * 12; // skip vendor info (2 bytes) + each attribute is 12 bytes
 
-                    if (offset + 12 > sCnOutParams.SmartData.Length) continue;
+                    if (offset + 12 > outParams.SmartData.Length) continue;
 
-                    var attr = ByteArrayToStructure<SMART_ATTRIBUTE>(sCnOutParams.SmartData, offset);
+                    var attr = ByteArrayToStructure<SMART_ATTRIBUTE>(outParams.SmartData, offset);
 
                     // Skip empty entries
                     if (attr.Id == 0x00) continue;
@@ -224,13 +224,13 @@ public static class SmartReader
                     // Raw has six bytes, and the two appended zeros make the eight that
                     // BitConverter.ToUInt64 needs; on a little-endian machine they become the high
                     // bytes, so raw 10 00 00 00 00 00 reads as 10.
-                    var tRaw = attr.Raw.Concat(new byte[2])
+                    var rawBytes = attr.Raw.Concat(new byte[2])
                         .ToArray(); // make sure we don't have smaller than 8 bytes array
-                    var rawval = BitConverter.ToUInt64(tRaw, 0);
+                    var rawValue = BitConverter.ToUInt64(rawBytes, 0);
 
                     // Indexer assignment, so a repeated ID overwrites the earlier value instead of
                     // throwing.
-                    info.SmartRecAttributes[attr.Id] = rawval;
+                    info.SmartRecAttributes[attr.Id] = rawValue;
 
                     // Example: a raw value of 1000 under ID 9 gives SecondsOfUse 3,600,000, and a
                     // raw value of 40 under ID 194 gives TemperatureKelvin 313; hours use the full
@@ -238,7 +238,7 @@ public static class SmartReader
                     if (attr.Id == 9) // Power_On_Hours
                     {
                         // raw is total hours
-                        info.SecondsOfUse = rawval * 3600;
+                        info.SecondsOfUse = rawValue * 3600;
                     }
                     else if (attr.Id == 194) // Temperature
                     {
