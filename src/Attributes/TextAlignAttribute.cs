@@ -21,9 +21,9 @@ namespace Diagnostics.Attributes
     [AttributeUsage(AttributeTargets.Property)]
     class TextAlignAttribute : Attribute, IStyle
     {
-        private readonly string _aligntLeft = "text-align: left;";
-        private readonly string _aligntCenter = "text-align: center;";
-        private readonly string _aligntRight = "text-align: right;";
+        private readonly string _alignLeft = "text-align: left;";
+        private readonly string _alignCenter = "text-align: center;";
+        private readonly string _alignRight = "text-align: right;";
 
         public string CSS { get; }
 
@@ -34,16 +34,16 @@ namespace Diagnostics.Attributes
             switch (textAlignment)
             {
                 case TextAlignment.Left:
-                    this.CSS = _aligntLeft;
+                    this.CSS = _alignLeft;
                     break;
                 case TextAlignment.Right:
-                    this.CSS = _aligntRight;
+                    this.CSS = _alignRight;
                     break;
                 case TextAlignment.Center:
-                    this.CSS = _aligntCenter;
+                    this.CSS = _alignCenter;
                     break;
                 default:
-                    this.CSS = _aligntLeft;
+                    this.CSS = _alignLeft;
                     break;
             }
         }

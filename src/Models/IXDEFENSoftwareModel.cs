@@ -25,11 +25,11 @@ namespace Diagnostics.Models
 
         public bool bUseHeaders { get; }
 
-        public IXDEFENSoftwareModel(string name, string version, string insalled, string productCode)
+        public IXDEFENSoftwareModel(string name, string version, string installed, string productCode)
         {
             Name = name;
             Version = version;
-            Installed = insalled;
+            Installed = installed;
             ProductCode = productCode;
             bUseHeaders = true;
         }

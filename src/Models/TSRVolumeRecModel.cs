@@ -26,7 +26,7 @@ namespace Diagnostics.Models
         /// </summary>
         public int Volume_Record_isAppleRAID { get; set; }
         public int Volume_Record_isCoreStorage { get; set; }
-        public int Volume_Record_isCoreStorageEncryped { get; set; }
+        public int Volume_Record_isCoreStorageEncrypted { get; set; }
         public int Volume_Record_isCoreStorageFusion { get; set; }
         public int Volume_Record_isBeltaNia { get; set; }
         public int Volume_Record_journaled { get; set; }
