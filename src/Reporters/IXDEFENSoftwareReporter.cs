@@ -38,8 +38,6 @@ namespace Diagnostics.Reporters
         
         public void Report(ReporterContext context)
         {
-            var count = 0;
-
             var models = new List<IXDEFENSoftwareModel>();
             // The Installer COM object is created from its ProgID and cast to the interop
             // Installer interface.
@@ -50,28 +48,24 @@ namespace Diagnostics.Reporters
                 try
                 {
                     string upgradeCode = kp.Key;
-                    var productName = kp.Value;
 
                     // RelatedProducts yields the product codes of installed products that share
                     // this upgrade code, so one code can produce several rows.
-                    var upgradeCodes = installer.get_RelatedProducts(upgradeCode);
+                    var productCodes = installer.get_RelatedProducts(upgradeCode);
 
-                    if (upgradeCodes.Count > 0)
+                    if (productCodes.Count > 0)
                     {
-                        count++;
-
-                        foreach (string proId in upgradeCodes)
+                        foreach (string productCode in productCodes)
                         {
                             try
                             {
                                 // The inner try means that an exception while reading one product
                                 // skips only that product, and the others under the same upgrade
                                 // code are still listed.
-                                var productName2 = installer[proId, "ProductName"];
-                                productNames.Add(productName2);
+                                var productName = installer[productCode, "ProductName"];
+                                productNames.Add(productName);
 
-                                var model = new IXDEFENSoftwareModel(productName2, installer[proId, "VersionString"], installer[proId, "InstallDate"], proId);
-                                models.Add(model);
+                                models.Add(new IXDEFENSoftwareModel(productName, installer[productCode, "VersionString"], installer[productCode, "InstallDate"], productCode));
                             }
                             catch (Exception e)
                             {
@@ -88,8 +82,8 @@ namespace Diagnostics.Reporters
 
             // Names are sorted before joining: "B" and "A" become "A, B", and if no product is
             // found the summary cell is an empty string.
-            context.SummaryTable.AddRow(new object[] { "IXDEFEN software", string.Join(", ", productNames.OrderBy((string n) => n).ToList()) });
-            context.CreateEntityTableBuilder(models.Cast<IEntityTableModel>()).Build();
+            context.SummaryTable.AddRow("IXDEFEN software", string.Join(", ", productNames.OrderBy(n => n)));
+            context.CreateEntityTableBuilder(models).Build();
         }
 
         /// <summary>
