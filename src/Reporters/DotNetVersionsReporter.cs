@@ -70,12 +70,12 @@ namespace Diagnostics.Reporters
             // Sorting through new Version(v) compares each part as a number, so "4.8" comes before
             // "10.0" even though plain string order would put "10.0" first; a string that Version
             // cannot parse throws and ends this report.
-            foreach (var version in items.OrderBy((string v) => new Version(v)).ToList())
+            foreach (var version in items.OrderBy(v => new Version(v)))
             {
                 models.Add(new DotNetModel(version));
             }
             
-            context.CreateEntityTableBuilder(models.Cast<IEntityTableModel>()).Build();
+            context.CreateEntityTableBuilder(models).Build();
         }
     }
 

@@ -31,11 +31,7 @@ namespace Diagnostics.Reporters
                 var parts = line.Split('#')[0].Split(new[] { ' ', '\t' }, StringSplitOptions.RemoveEmptyEntries);
                 if (parts.Length == 0)
                     continue;
-                builder.AddRow(new object[]
-                {
-                    parts.First(),
-                    parts.Last()
-                });
+                builder.AddRow(parts.First(), parts.Last());
             }
 
             builder.Build();

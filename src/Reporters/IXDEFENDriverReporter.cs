@@ -56,15 +56,11 @@ namespace Diagnostics.Reporters
                     // The summary row reuses the model added just above, at the last index, so its
                     // Started value is not computed a second time; a null Started becomes "",
                     // which leaves "Version: x, " in the cell.
-                    context.SummaryTable.AddRow(new object[]
-                    {
-                        kvp.Key,
-                        string.Join(", ", new[] { "Version: " + version, driverTableModels[driverTableModels.Count-1].Started ?? "" })
-                    });
+                    context.SummaryTable.AddRow(kvp.Key, string.Join(", ", new[] { "Version: " + version, driverTableModels[driverTableModels.Count-1].Started ?? "" }));
                 }
             }
 
-            context.CreateEntityTableBuilder(driverTableModels.Cast<IEntityTableModel>()).Build();
+            context.CreateEntityTableBuilder(driverTableModels).Build();
         }
 
         /// <summary>

@@ -81,7 +81,7 @@ namespace Diagnostics.Reporters
                 LogItem(ref models, fullPath);
             }
 
-            context.CreateEntityTableBuilder(models.Cast<IEntityTableModel>()).Build();
+            context.CreateEntityTableBuilder(models).Build();
         }
 
         private void LogInstalledFiles(ref List<IEntityTableModel> models, string baseFolderPath)

@@ -22,15 +22,15 @@ namespace Diagnostics.Reporters
                 {
                     context.CreatePropertyTableBuilder()
                             .SetCaption(result["IdentifyingNumber"].ToString())
-                            .AddRow(new object[] { "Name", result["Caption"] })
-                            .AddRow(new object[] { "Version", result["Version"] })
-                            .AddRow(new object[] { "Vendor", result["Vendor"] })
-                            .AddRow(new object[] { "Language", result["Language"] })
-                            .AddRow(new object[] { "Install State", ConvertInstallState(result["InstallState"]) })
-                            .AddRow(new object[] { "Install Location", result["InstallLocation"] ?? "" })
-                            .AddRow(new object[] { "Install Source", result["InstallSource"] })
-                            .AddRow(new object[] { "Install Date", result["InstallDate"] })
-                            .AddRow(new object[] { "Local Package", result["LocalPackage"] })
+                            .AddRow("Name", result["Caption"])
+                            .AddRow("Version", result["Version"])
+                            .AddRow("Vendor", result["Vendor"])
+                            .AddRow("Language", result["Language"])
+                            .AddRow("Install State", ConvertInstallState(result["InstallState"]))
+                            .AddRow("Install Location", result["InstallLocation"] ?? "")
+                            .AddRow("Install Source", result["InstallSource"])
+                            .AddRow("Install Date", result["InstallDate"])
+                            .AddRow("Local Package", result["LocalPackage"])
                             .Build();
                 }
             }
