@@ -25,20 +25,20 @@ namespace Diagnostics.Reporters
                 };
                 p.Start();
                 // To avoid deadlocks, always read the output stream first and then wait.
-                var extensions = p.StandardOutput.ReadToEnd().Split(new[] { "\r\n", "\n" }, StringSplitOptions.RemoveEmptyEntries);
+                var associations = p.StandardOutput.ReadToEnd().Split(new[] { "\r\n", "\n" }, StringSplitOptions.RemoveEmptyEntries);
                 p.WaitForExit();
                 
                 var builder = context.CreatePropertyTableBuilder();
-                foreach (var extension in extensions)
+                foreach (var association in associations)
                 {
                     // The line is split at every '=' and only the first two pieces are shown:
                     // ".txt=txtfile" gives ".txt" and "txtfile", and a line without '=' gets an
                     // empty second cell.
-                    var parts = extension.Split('=');
+                    var parts = association.Split('=');
                     if(parts.Length > 1)
-                        builder.AddRow(new object[] { parts[0], parts[1] });
+                        builder.AddRow(parts[0], parts[1]);
                     else
-                        builder.AddRow(new object[] { parts[0], "" });
+                        builder.AddRow(parts[0], "");
                 }
                 builder.Build();
             }

@@ -69,11 +69,11 @@ namespace Diagnostics.Reporters
                 }
             }
 
-            using (var hkuKey64 = RegistryKey.OpenBaseKey(RegistryHive.CurrentUser, RegistryView.Registry64))
+            using (var hkcuKey64 = RegistryKey.OpenBaseKey(RegistryHive.CurrentUser, RegistryView.Registry64))
             {
-                if (hkuKey64 != null)
+                if (hkcuKey64 != null)
                 {
-                    using (var registry = hkuKey64.OpenSubKey(@"Software\Microsoft\Windows\CurrentVersion\Uninstall"))
+                    using (var registry = hkcuKey64.OpenSubKey(@"Software\Microsoft\Windows\CurrentVersion\Uninstall"))
                     {
                         if (registry != null)
                         {
@@ -96,7 +96,7 @@ namespace Diagnostics.Reporters
                 models.Add(new InstalledProgramModel(tuple.Item1 ?? "", tuple.Item2 ?? "", tuple.Item3 ?? ""));
             }
             
-            context.CreateEntityTableBuilder(models.Cast<IEntityTableModel>()).Build();
+            context.CreateEntityTableBuilder(models).Build();
             
             // Both uninstall paths are dumped with flags asking for key paths in the output and
             // for both registry views; the returned values feed OutputDetails below.
@@ -122,8 +122,8 @@ namespace Diagnostics.Reporters
                     using (var subKey = key.OpenSubKey(subKeyName))
                     {
                         var displayName = subKey.GetValue("DisplayName");
-                        var installString = subKey.GetValue("UninstallString");
-                        if (displayName != null || installString != null)
+                        var uninstallString = subKey.GetValue("UninstallString");
+                        if (displayName != null || uninstallString != null)
                         {
                             // A subkey named "{X}" that has only an UninstallString is listed as
                             // "{X}"; DisplayVersion is preferred, and Version is read only when

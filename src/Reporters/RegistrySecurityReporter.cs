@@ -81,17 +81,17 @@ namespace Diagnostics.Reporters
                                 // are translated to account names rather than SIDs.
                                 var rules = acl.GetAccessRules(true, true, typeof(NTAccount));
 
-                                foreach (RegistryAccessRule rar in rules)
+                                foreach (RegistryAccessRule rule in rules)
                                 {
                                     // Each rule gets its own six-row table, so a key with four
                                     // rules produces four tables after its caption.
                                     context.CreatePropertyTableBuilder()
-                                            .AddRow(new object[] { "User", rar.IdentityReference })
-                                            .AddRow(new object[] { "Type", rar.AccessControlType })
-                                            .AddRow(new object[] { "Rights", rar.RegistryRights })
-                                            .AddRow(new object[] { "Inheritance", rar.InheritanceFlags })
-                                            .AddRow(new object[] { "Propagation", rar.PropagationFlags })
-                                            .AddRow(new object[] { "Inherited", rar.IsInherited.ToString() })
+                                            .AddRow("User", rule.IdentityReference)
+                                            .AddRow("Type", rule.AccessControlType)
+                                            .AddRow("Rights", rule.RegistryRights)
+                                            .AddRow("Inheritance", rule.InheritanceFlags)
+                                            .AddRow("Propagation", rule.PropagationFlags)
+                                            .AddRow("Inherited", rule.IsInherited.ToString())
                                             .Build();
                                 }
                             }
@@ -100,7 +100,7 @@ namespace Diagnostics.Reporters
                     else
                     {
                         context.CreatePropertyTableBuilder()
-                            .AddRow(new object[] { "( not found )", "" })
+                            .AddRow("( not found )", "")
                             .Build();
                     }
                 }

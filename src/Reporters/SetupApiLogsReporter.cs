@@ -19,8 +19,8 @@ namespace Diagnostics.Reporters
             var outputPath = Path.Combine(context.OutputPath, "SetupApiLogs");
             Directory.CreateDirectory(outputPath);
 
-            var windowsDir = Path.Combine(GetFolderPath(SpecialFolder.Windows), "INF");
-            foreach (var path in Directory.EnumerateFiles(windowsDir, "setupapi*.log"))
+            var infFolder = Path.Combine(GetFolderPath(SpecialFolder.Windows), "INF");
+            foreach (var path in Directory.EnumerateFiles(infFolder, "setupapi*.log"))
             {
                 // Only the file name is kept, so the copies sit flat in the output folder under
                 // their original names.

@@ -40,7 +40,7 @@ namespace Diagnostics.Reporters
                 // Sorting by LastWriteTimeUtc, newest first, before Take(10) keeps the latest
                 // runs. For example, 14 matching files yield the 10 newest, and the 4 oldest are
                 // dropped.
-                var files = Directory.EnumerateFiles(Path.GetTempPath(), $"{prefix}*.log").Select(@file => new FileInfo(@file)).OrderByDescending(fileInfo => fileInfo.LastWriteTimeUtc).Take(10).Select(fileInfo => fileInfo.FullName);
+                var files = Directory.EnumerateFiles(Path.GetTempPath(), $"{prefix}*.log").Select(file => new FileInfo(file)).OrderByDescending(fileInfo => fileInfo.LastWriteTimeUtc).Take(10).Select(fileInfo => fileInfo.FullName);
                 foreach (var path in files)
                 {
                     try

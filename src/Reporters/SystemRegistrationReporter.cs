@@ -26,9 +26,9 @@ namespace Diagnostics.Reporters
             {
                 foreach (var prop in model.Properties)
                 {
-                    if (items.Contains(prop.Item1))
+                    if (items.Contains(prop.name))
                     {
-                        context.SummaryTable.AddRow(prop.Item1, prop.Item2);
+                        context.SummaryTable.AddRow(prop.name, prop.value);
                     }
                 }
             }
