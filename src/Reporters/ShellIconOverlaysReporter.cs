@@ -52,7 +52,7 @@ namespace Diagnostics.Reporters
 
                 // The ignored table is built even when it is empty, so with 11 or fewer overlays
                 // it still shows "0 ignored overlays:" together with the note.
-                ignoredTable.SetCaption($"{ignored.Count()} ignored overlays:").SetNote($"Windows supports up to {11} active icon overlays. Any additional overlays will be ignored.");
+                ignoredTable.SetCaption($"{ignored.Count()} ignored overlays:").SetNote("Windows supports up to 11 active icon overlays. Any additional overlays will be ignored.");
                 foreach (var key in ignored)
                 {
                     ignoredTable.AddRow(key, dict[key]);
@@ -63,7 +63,7 @@ namespace Diagnostics.Reporters
             {
                 context.CreatePropertyTableBuilder()
                     .SetCaption("There are no registered overlays.")
-                    .SetNote($"Windows supports up to {11} active icon overlays. Any additional overlays will be ignored.")
+                    .SetNote("Windows supports up to 11 active icon overlays. Any additional overlays will be ignored.")
                     .Build();
             }
         }

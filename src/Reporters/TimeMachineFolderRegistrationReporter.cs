@@ -20,7 +20,7 @@ namespace Diagnostics.Reporters
         /// This is the class ID that desktop.ini must hold. It starts equal to the _MacDrive10
         /// value, and only DetermineMacDriveVersion switches it, to the _MacDrive9 value.
         /// </summary>
-        private string _timeMachineNamespaceCLSID = "{55AE37AE-5B1D-46E9-8250-6DA1886800D5}";
+        private string _timeMachineNamespaceCLSID = _timeMachineNamespaceCLSID_MacDrive10;
         private const string _timeMachineNamespaceCLSID_MacDrive9 = "{10357FC2-5463-402F-AEF0-988155CCC3D2}";
         private const string _timeMachineNamespaceCLSID_MacDrive10 = "{55AE37AE-5B1D-46E9-8250-6DA1886800D5}";
 
