@@ -91,7 +91,7 @@ namespace Diagnostics
 					string message = DisplayNameHelper.GetDisplayName(Providers.Reporters[i].GetType());
 
 					// Calculate current progress percentage
-					double progress = (double)i / (double)Providers.Reporters.Length;
+					double progress = (double)i / Providers.Reporters.Length;
 
 					// If callback is sent, then report the name of the current diag and percent done
 					progressCallback?.Invoke(message, progress);

@@ -163,7 +163,7 @@ namespace Diagnostics
 
 				// The header row appears only when the first IEntityTableModel row has bUseHeaders
 				// set.
-				if (headers.Any() && _rows.OfType<IEntityTableModel>().Any() && (bool)((_rows.OfType<IEntityTableModel>()).First().bUseHeaders))
+				if (headers.Any() && _rows.OfType<IEntityTableModel>().Any() && _rows.OfType<IEntityTableModel>().First().bUseHeaders)
 				{
 					var theadNode = _parentNode.OwnerDocument.CreateElement("thead");
 					tableNode.AppendChild(theadNode);
@@ -212,10 +212,10 @@ namespace Diagnostics
 			{
 				// The note is a footer element placed after the table in the parent, not inside
 				// it.
-				var tfootNode = _parentNode.OwnerDocument.CreateElement("footer");
-				tfootNode.InnerHtml = Note;
-				tfootNode.AddClass("note");
-				tableNode.ParentNode.AppendChild(tfootNode);
+				var footerNode = _parentNode.OwnerDocument.CreateElement("footer");
+				footerNode.InnerHtml = Note;
+				footerNode.AddClass("note");
+				tableNode.ParentNode.AppendChild(footerNode);
 			}
 		}
 
@@ -260,7 +260,7 @@ namespace Diagnostics
 							{
 								// Text that does not parse as a 64-bit integer is shown as the
 								// formatted size of 0.
-								return ByteSize.ToString(Int64.TryParse(text, out long w) ? w : 0);
+								return ByteSize.ToString(Int64.TryParse(text, out long bytes) ? bytes : 0);
 							}
 							else
 							{
